@@ -1,0 +1,9 @@
+namespace Alratra.Hub.Core.Models;
+
+public enum InputDevice
+{
+    Touch,
+    Controller,
+    Mouse,
+    Keyboard,
+}
