@@ -238,7 +238,7 @@ namespace Alratra.Hub.Core.Input
         private static void WriteDeviceFields(Utf8JsonWriter w, InputDevice device)
         {
             w.WriteString("id", device.Id);
-            w.WriteString("kind", device.Kind == InputKind.Gamepad ? "gamepad" : "keyboard");
+            w.WriteString("kind", device.Kind == InputDeviceKind.Gamepad ? "gamepad" : "keyboard");
             w.WriteString("name", device.Name);
             w.WriteNumber("player", device.Player);
         }

@@ -51,7 +51,7 @@ public sealed class StoreInstaller
             // longer open when removal is attempted.
             using (var reader = new ZipPackageReader(temp))
             {
-                installed = await _installer.InstallAsync(reader.Files, trust: true /* artifact hash-verified via sha */, ct).ConfigureAwait(false);
+                installed = await _installer.InstallAsync(reader.Files, overwrite: true /* artifact hash-verified via sha */, ct).ConfigureAwait(false);
             }
 
             // The package's own id decides where it installed, so a mismatch leaves a stray

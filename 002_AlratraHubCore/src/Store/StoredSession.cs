@@ -12,3 +12,6 @@ public sealed record StoredSession(
     string RefreshToken,
     DateTimeOffset? RefreshTokenExpiresAt,
     UserDto User);
+
+[System.Text.Json.Serialization.JsonSerializable(typeof(StoredSession))]
+internal sealed partial class StoredSessionJsonContext : System.Text.Json.Serialization.JsonSerializerContext;
