@@ -68,7 +68,7 @@ internal static class LauncherKeys
         {
             _input.ButtonChanged += OnButtonChanged;
             _input.AxesChanged += OnAxesChanged;
-            _capture = _input.Capture();
+            _capture = _input.Capture(consumeKeyboard: false);
         }
     }
 
@@ -141,9 +141,9 @@ internal static class LauncherKeys
         // The shoulder buttons change tabs first and fall back to moving left/right when the
         // tab change is not handled.
         if (e.Change.IsPressed
-            && e.Change.Button is GamepadButton.LeftShoulder or GamepadButton.RightShoulder
+            && e.Change.Button is GamepadButton.LB or GamepadButton.RB
             && _handler is not null
-            && UiSounds.Dispatch(_handler, e.Change.Button == GamepadButton.LeftShoulder
+            && UiSounds.Dispatch(_handler, e.Change.Button == GamepadButton.LB
                 ? LauncherKey.PreviousTab
                 : LauncherKey.NextTab))
         {
@@ -152,8 +152,8 @@ internal static class LauncherKeys
 
         LauncherKey? key = e.Change.Button switch
         {
-            GamepadButton.LeftShoulder or GamepadButton.DPadLeft => LauncherKey.Left,
-            GamepadButton.RightShoulder or GamepadButton.DPadRight => LauncherKey.Right,
+            GamepadButton.LB or GamepadButton.DPadLeft => LauncherKey.Left,
+            GamepadButton.RB or GamepadButton.DPadRight => LauncherKey.Right,
             GamepadButton.DPadUp => LauncherKey.Up,
             GamepadButton.DPadDown => LauncherKey.Down,
             GamepadButton.A => LauncherKey.Activate,
@@ -192,8 +192,8 @@ internal static class LauncherKeys
 
     private static void OnAxesChanged(object? sender, GamepadAxesEventArgs e)
     {
-        int directionX = Direction(e.State.Axis(GamepadAxis.LeftStickX), _stickDirectionX);
-        int directionY = Direction(e.State.Axis(GamepadAxis.LeftStickY), _stickDirectionY);
+        int directionX = Direction(e.State.Axis(GamepadAxis.LeftX), _stickDirectionX);
+        int directionY = Direction(e.State.Axis(GamepadAxis.LeftY), _stickDirectionY);
         // Work happens only when a direction changes, so steady stick reports neither re-dispatch
         // nor restart the repeat delay.
         if (directionX != _stickDirectionX)

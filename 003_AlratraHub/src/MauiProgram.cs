@@ -1,5 +1,7 @@
 using Microsoft.Maui.LifecycleEvents;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 using Alratra.Hub.Controls;
 using Alratra.Hub.Core.Play;
 using Alratra.Hub.Core.Profiles;

@@ -185,8 +185,8 @@ namespace Alratra.Hub.Core.Input
 
                 // Missing, non-numeric, fractional or out-of-range values read as 0, so a
                 // malformed field never rejects the whole request.
-                int Int(string name) => root.TryGetProperty(name, out var e) && e.TryGetInt32(out var v) ? v : 0;
-                double Num(string name) => root.TryGetProperty(name, out var e) && e.TryGetDouble(out var v) ? v : 0;
+                int Int(string name) => root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : 0;
+                double Num(string name) => root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetDouble(out var v) ? v : 0;
 
                 return new HostRequest(
                     Type: t.GetString(),
@@ -212,7 +212,7 @@ namespace Alratra.Hub.Core.Input
                 Text(root, "title"),
                 Text(root, "text"),
                 Text(root, "placeholder"),
-                root.TryGetProperty("maxLength", out var max) && max.TryGetInt32(out var maxLength) ? maxLength : 0,
+                root.TryGetProperty("maxLength", out var max) && max.ValueKind == JsonValueKind.Number && max.TryGetInt32(out var maxLength) ? maxLength : 0,
                 TextInputRequest.ParseMode(Text(root, "mode"))).Normalized();
         }
 

@@ -13,7 +13,7 @@ public sealed record GameManifest
     public string Version { get; init; } = string.Empty;
 
     /// <summary>Entry document inside the package (relative path).</summary>
-    public string Entry { get; init; } = "index.html";
+    public string Entry { get; set; } = "index.html";
 
     public string? Description { get; init; }
     public GameDeveloper? Developer { get; init; }

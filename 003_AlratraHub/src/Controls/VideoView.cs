@@ -100,8 +100,10 @@ public sealed class VideoView : WebView
                 return;
             }
 
+#if WINDOWS
             handler.PlatformView.DefaultBackgroundColor = Microsoft.UI.Colors.Transparent;
             handler.PlatformView.IsTabStop = false;
+#endif
         });
     }
 }

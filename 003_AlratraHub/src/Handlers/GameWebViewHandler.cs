@@ -130,9 +130,9 @@ public class GameWebViewHandler : ViewHandler<GameWebView, WebView2>
             _bridge = new GameInputBridge(input, "windows",
                 core.PostWebMessageAsJson,
                 exit: VirtualView.RequestExit,
-                players: VirtualView.RequestPlayersAsync,
+                requestPlayers: VirtualView.RequestPlayersAsync,
                 menu: VirtualView.RequestMenu,
-                text: VirtualView.RequestTextAsync,
+                requestText: VirtualView.RequestTextAsync,
                 profile: VirtualView.CurrentProfile);
             // Runs only for navigations the first handler let through, so the bridge resets for
             // each new page but never for a blocked attempt.

@@ -25,10 +25,3 @@ public enum UiSound
     Open,
     Bump
 }
-
-public enum GraphicsLevel
-{
-    Low,
-    Medium,
-    High
-}

@@ -203,9 +203,9 @@ public partial class InputTestViewModel : ObservableObject
         // The analogue state, in numbers. Cleared with the selection, since it belongs to the same
         // device as the image above.
         StickReadout =
-            $"L  {state.Axis(GamepadAxis.LeftStickX),5:0.00} {state.Axis(GamepadAxis.LeftStickY),5:0.00}     " +
-            $"R  {state.Axis(GamepadAxis.RightStickX),5:0.00} {state.Axis(GamepadAxis.RightStickY),5:0.00}     " +
-            $"LT {state.Value(GamepadButton.LeftTrigger):0.00}   RT {state.Value(GamepadButton.RightTrigger):0.00}";
+            $"L  {state.Axis(GamepadAxis.LeftX),5:0.00} {state.Axis(GamepadAxis.LeftY),5:0.00}     " +
+            $"R  {state.Axis(GamepadAxis.RightX),5:0.00} {state.Axis(GamepadAxis.RightY),5:0.00}     " +
+            $"LT {state.Value(GamepadButton.LT):0.00}   RT {state.Value(GamepadButton.RT):0.00}";
     }
 
     private void RefreshDevices()

@@ -20,6 +20,6 @@ public sealed record PublishOutcome(
     /// </summary>
     /// <param name="message">Сообщение для пользователя.</param>
     /// <param name="details">Детали отказа.</param>
-    public static PublishOutcome Failed(string message, IReadOnlyList<string> details) =>
-        new(false, null, message, details);
+    public static PublishOutcome Failed(string message, IReadOnlyList<string>? details = null) =>
+        new(false, null, message, details ?? []);
 }

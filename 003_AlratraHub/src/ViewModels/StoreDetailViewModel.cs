@@ -30,9 +30,9 @@ public sealed partial class StoreDetailViewModel : ObservableObject
         Media = new ObservableCollection<StoreMediaItem>();
         Similar = new StoreRow("More like this", string.Empty, false);
         // These placeholders are shown until Apply fills in the real values.
-        languages = "—";
-        orientation = "Any";
-        isLoading = true;
+        Languages = "—";
+        Orientation = "Any";
+        IsLoading = true;
     }
 
     public StoreGameViewModel Game { get; }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Alratra.Contracts.Api;
 using Alratra.Contracts.Packages;
 using Alratra.Hub.Core.Models;
+using Semver;
 
 namespace Alratra.Hub.ViewModels;
 
@@ -218,7 +219,7 @@ public sealed partial class StoreGameViewModel : ObservableObject
         if (Installed is null) return InstallState.NotInstalled;
         return SemVersion.TryParse(Game.Version, out var latest)
             && SemVersion.TryParse(Installed.Version, out var local)
-            && latest > local
+            && latest.ComparePrecedenceTo(local) > 0
                 ? InstallState.UpdateAvailable
                 : InstallState.Installed;
     }

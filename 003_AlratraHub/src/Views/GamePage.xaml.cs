@@ -116,7 +116,9 @@ public partial class GamePage : ContentPage, IQueryAttributable
     {
         base.OnAppearing();
 
+#if WINDOWS
         GameScreen.Enter(_game?.Manifest.Orientation);
+#endif
 
         // A development build is neither reported as running nor logged as played.
         if (_game is { IsDevelopment: false })
@@ -128,7 +130,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
 
         // The gesture is disposed and nulled on each disappearance, so ??= rebuilds it on every
         // return while keeping one per appearance.
-        _exitGesture ??= new ExitGesture(_input, Dispatcher, exitsOnConfirm: false, Leave);
+        _exitGesture ??= new ExitGesture(_input, Dispatcher, includeEscape: false, Leave);
 
         // OnAppearing runs again each time a pushed page is popped; the flag keeps the handlers
         // from being attached twice and firing each press twice.
@@ -166,7 +168,9 @@ public partial class GamePage : ContentPage, IQueryAttributable
 
         // Back to the hub. The runtime view stays loaded on a stack push
         // and is dropped only on a real exit, below.
+#if WINDOWS
         GameScreen.Exit();
+#endif
         // Sent even for a development build, which was never reported as running; clearing is
         // harmless there.
         _agent.SetRunning(null);
@@ -247,7 +251,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
         // Not enough gamepads connected to seat everyone.
         if (_input.GamepadCount < count)
         {
-            return PlayerSetupOutcome.NotReady;
+            return PlayerSetupOutcome.NotEnoughControllers;
         }
 
         return await RunJoinScreenAsync(count);
@@ -427,12 +431,12 @@ public partial class GamePage : ContentPage, IQueryAttributable
         // player, and never more than the game seats or the pads connected. Example: three seated,
         // MaxPlayers 2 and four pads gives 2.
         var players = Math.Clamp(
-            _input.Devices.Count(d => d.Kind == InputDeviceKind.UsbGamepad && d.Player is > 0 and <= 8),
+            _input.Devices.Count(d => d.Kind == InputDeviceKind.Gamepad && d.Player is > 0 and <= 8),
             1,
             Math.Min(MaxPlayers, _input.GamepadCount));
 
         // Conceal the menu while the join screen is up.
-        _menu.Conceal(skipFirstAppearance: true);
+        _menu.Conceal(concealed: true);
 
         // The hold stays in place during the join, so the game still gets no input while players
         // are being reseated.
@@ -444,7 +448,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
             return;
         }
 
-        if (outcome == PlayerSetupOutcome.Accepted)
+        if (outcome == PlayerSetupOutcome.Assigned)
         {
             Resume();
         }
@@ -485,7 +489,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
         }
 
         // Back is handled before the IsPaused check because it both opens and closes the menu.
-        if (e.Change.Button == GamepadButton.Back)
+        if (e.Change.Button == GamepadButton.Select)
         {
             ToggleMenu();
             return;
@@ -519,7 +523,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
             return;
         }
 
-        var y = e.State.Axis(GamepadAxis.LeftStickY);
+        var y = e.State.Axis(GamepadAxis.LeftY);
         // Below 0.6 in either direction counts as neutral, so a stick resting slightly off centre
         // never moves the selection.
         var direction = y <= -StickThreshold ? -1 : (y >= StickThreshold ? 1 : 0);

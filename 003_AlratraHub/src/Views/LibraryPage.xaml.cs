@@ -432,8 +432,8 @@ public partial class LibraryPage : ContentPage
         if (tile.HasUpdate)
             options.Add((new HubMenuItem(tile.UpdateLabel, "Download and install the newer version from the marketplace"), () => _viewModel.UpdateSelectedCommand.ExecuteAsync(null)));
         options.Add((new HubMenuItem("Details", "Developer, version, package id and install folder"), () => ShowDetailsAsync(tile)));
-        options.Add((new HubMenuItem("Delete saved data", "Erase the progress and settings this game stored on this device", Destructive: true), () => ClearSavedDataAsync(tile)));
-        options.Add((new HubMenuItem("Uninstall", "Remove the game from this device. Saved data is kept", Destructive: true, Enabled: !tile.IsUpdating), () => UninstallAsync(tile)));
+        options.Add((new HubMenuItem("Delete saved data", "Erase the progress and settings this game stored on this device", IsDestructive: true), () => ClearSavedDataAsync(tile)));
+        options.Add((new HubMenuItem("Uninstall", "Remove the game from this device. Saved data is kept", IsDestructive: true, IsEnabled: !tile.IsUpdating), () => UninstallAsync(tile)));
         // Cancel is always the last item and does nothing when chosen.
         options.Add((new HubMenuItem("Cancel"), () => Task.CompletedTask));
         var choice = await Menu.ShowAsync(tile.Name, tile.Subtitle, options.Select(o => o.Item).ToList());
@@ -448,7 +448,7 @@ public partial class LibraryPage : ContentPage
             options.Add((new HubMenuItem("Play", "Start the development build from your folder"),
                 () => _viewModel.PlaySelectedCommand.ExecuteAsync(null)));
         if (tile.CanPublish)
-            options.Add((new HubMenuItem("Publish to marketplace", "Upload v" + tile.Game.Version + " from your folder to the marketplace for review", Enabled: !_viewModel.IsPublishing),
+            options.Add((new HubMenuItem("Publish to marketplace", "Upload v" + tile.Game.Version + " from your folder to the marketplace for review", IsEnabled: !_viewModel.IsPublishing),
                 () => PublishAsync(tile)));
         // A development build that clashes with an installed Store version can offer to remove
         // that version.
@@ -459,7 +459,7 @@ public partial class LibraryPage : ContentPage
         options.Add((new HubMenuItem("Reload folder", "Read the developer folder again"), () => _viewModel.LoadCommand.ExecuteAsync(null)));
         // Saved data can't be deleted for a blocked development build.
         if (!tile.IsBlocked)
-            options.Add((new HubMenuItem("Delete saved data", "Erase the progress and settings this game stored on this device", Destructive: true), () => ClearSavedDataAsync(tile)));
+            options.Add((new HubMenuItem("Delete saved data", "Erase the progress and settings this game stored on this device", IsDestructive: true), () => ClearSavedDataAsync(tile)));
         options.Add((new HubMenuItem("Cancel"), () => Task.CompletedTask));
         var choice = await Menu.ShowAsync(tile.Name, tile.Subtitle, options.Select(o => o.Item).ToList());
         if (choice is { } index)

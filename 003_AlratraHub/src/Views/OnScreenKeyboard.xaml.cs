@@ -94,7 +94,7 @@ public partial class OnScreenKeyboard
         // again. Disposing the scope in Complete restores the previous state.
         _inputScope = input.IsCapturing
                     ? input.HoldGameInput()
-                    : input.Capture(arrowKeys: true, actionKeys: false);
+                    : input.Capture(consumeKeyboard: true);
 
         _input.ButtonChanged += OnButtonChanged;
         _input.AxesChanged += OnAxesChanged;
@@ -201,7 +201,7 @@ public partial class OnScreenKeyboard
 
             button.BackgroundColor =
                 highlighted ? AccentTint :
-                key.Kind == KeyboardKeyKind.Action ? Color.FromArgb("#40FFFFFF") :
+                key.Kind == KeyboardKeyKind.Done ? Color.FromArgb("#40FFFFFF") :
                 Color.FromArgb("#0FFFFFFF");
 
             button.BorderColor =
@@ -236,14 +236,14 @@ public partial class OnScreenKeyboard
                    ? _allowCancel ? "B  Close" : null
                    : "B  Delete";
 
-        return string.Join("     ", (string?[])
-               [
+        return string.Join("     ", new string?[]
+               {
                    "A  Type", delete,
-                   _model.Request.Mode == TextInputMode.Free ? "X  Space" : null,
-                   _model.Request.Mode != TextInputMode.Numeric ? "Y  Shift" : null,
-                   _model.Request.Mode == TextInputMode.Free ? "LB  Symbols" : null,
+                   _model.Request.Mode == TextInputMode.Text ? "X  Space" : null,
+                   _model.Request.Mode != TextInputMode.Number ? "Y  Shift" : null,
+                   _model.Request.Mode == TextInputMode.Text ? "LB  Symbols" : null,
                    "Start  Done"
-               ]
+               }
                .Where(part => part is not null)!);
     }
 
@@ -478,39 +478,39 @@ public partial class OnScreenKeyboard
 
         switch (e.Change.Button)
         {
-            case GamepadButton.DpadUp:
+            case GamepadButton.DPadUp:
                 StartRepeat(source, () => Move(0, -1));
                 break;
 
-            case GamepadButton.DpadDown:
+            case GamepadButton.DPadDown:
                 StartRepeat(source, () => Move(0, 1));
                 break;
 
-            case GamepadButton.DpadLeft:
+            case GamepadButton.DPadLeft:
                 StartRepeat(source, () => Move(-1, 0));
                 break;
 
-            case GamepadButton.DpadRight:
+            case GamepadButton.DPadRight:
                 StartRepeat(source, () => Move(1, 0));
                 break;
 
-            case GamepadButton.South:
+            case GamepadButton.A:
                 PressSelected();
                 break;
 
-            case GamepadButton.East:
+            case GamepadButton.B:
                 Back(source);
                 break;
 
-            case GamepadButton.West:
+            case GamepadButton.X:
                 Apply(model => model.Type(' '));
                 break;
 
-            case GamepadButton.North:
+            case GamepadButton.Y:
                 Apply(model => model.ToggleShift());
                 break;
 
-            case GamepadButton.LeftShoulder:
+            case GamepadButton.LB:
                 Apply(model => model.ToggleLayout());
                 break;
 
@@ -531,8 +531,8 @@ public partial class OnScreenKeyboard
              : MathF.Abs(value) < StickRelease ? 0
              : previous;
 
-        var x = e.State.Axis(GamepadAxis.LeftStickX);
-        var y = e.State.Axis(GamepadAxis.LeftStickY);
+        var x = e.State.Axis(GamepadAxis.LeftX);
+        var y = e.State.Axis(GamepadAxis.LeftY);
 
         var previous = _sticks.GetValueOrDefault(e.Device.Id);
 

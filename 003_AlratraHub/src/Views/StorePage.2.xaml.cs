@@ -16,8 +16,9 @@ public partial class StorePage
     private static readonly TimeSpan SlideInterval = TimeSpan.FromSeconds(7);
     private static readonly TimeSpan LoadDelay = TimeSpan.FromMilliseconds(32);
 
-    /// <summary>Which part of the page owns controller input.</summary>
-    private enum Zone { Top, Rows, DetailMedia, DetailSimilar }
+    // Top-bar indexes of search and account, after the three tabs.
+    private const int Top_Search = 3;
+    private const int Top_Account = 4;
 
     private void OnViewModelContentLoaded(object sender, EventArgs e)
     {

@@ -1,7 +1,9 @@
 using Microsoft.Maui.Controls;
 using Alratra.Hub.Helper;
 using Alratra.Hub.Services;
+using Alratra.Hub.Services.Input;
 using Alratra.Hub.ViewModels;
+using ServiceProvider = Alratra.Hub.Helper.ServiceProvider;
 using MauiContentPage = Microsoft.Maui.Controls.ContentPage;
 
 namespace Alratra.Hub.Views;
@@ -11,12 +13,11 @@ namespace Alratra.Hub.Views;
 /// </summary>
 public partial class StorePage : MauiContentPage
 {
+    // Every relative binding path in the builders below resolves against this view model,
+    // which child views inherit as their binding context.
     public StorePage()
+        : this(ServiceProvider.GetService<StoreViewModel>(), ServiceProvider.GetService<GameInputService>())
     {
-        InitializeComponent();
-        // Every relative binding path in the builders below resolves against this view model,
-        // which child views inherit as their binding context.
-        BindingContext = ServiceProvider.GetService<StoreViewModel>();
     }
 
     /// <summary>

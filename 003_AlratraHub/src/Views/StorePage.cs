@@ -40,6 +40,16 @@ public partial class StorePage
     public StorePage(StoreViewModel viewModel, GameInputService input)
     {
         InitializeComponent();
+        // The parts of the page its builders make: item templates, then the header and state panels.
+        BindableLayout.SetItemTemplate(SpotlightStrip, CreateSpotlightTemplate());
+        BindableLayout.SetItemTemplate(FilterPills, new DataTemplate(CreateFilterPill));
+        BindableLayout.SetItemTemplate(RowsHost, new DataTemplate(CreateSectionView));
+        BindableLayout.SetItemTemplate(MediaHost, new DataTemplate(CreateMediaTile));
+        BindableLayout.SetItemTemplate(DetailDevices, new DataTemplate(CreateMetaSlotView));
+        FiltersView.Insert(0, BuildBrowseHeader());
+        InstalledHeader.Content = BuildInstalledHeader();
+        ContentHost.Add(BuildEmptyState());
+        ContentHost.Add(BuildErrorState());
 
         BindingContext = _viewModel = viewModel;
         _input = input;
@@ -48,25 +58,17 @@ public partial class StorePage
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         _viewModel.CardTapped += OnCardTapped;
         _viewModel.TabShown += OnTabShown;
-        _viewModel.CatalogShown += (_, _) => OnContentLoaded();
+        _viewModel.CatalogShown += OnViewModelContentLoaded;
         _viewModel.MediaTapped += OnMediaTapped;
-        SizeChanged += (_, _) =>
-        {
-            UpdateGridColumns();
-            UpdateTopBar();
-        };
-        ContentScroller.SizeChanged += (_, _) => UpdateSpotlightHeight();
-        DetailScroller.SizeChanged += (_, _) => UpdateDetailLayout();
+        SizeChanged += OnPageSizeChanged;
+        ContentScroller.SizeChanged += OnSpotlightSizeChanged;
+        DetailScroller.SizeChanged += OnDetailSizeChanged;
 
         _spotlightTimer = Dispatcher.CreateTimer();
         _spotlightTimer.Interval = TimeSpan.FromSeconds(1);
         // One timer drives both the spotlight rotation and the media slides; it runs only while
         // the page is visible.
-        _spotlightTimer.Tick += (_, _) =>
-        {
-            AdvanceSpotlight();
-            AdvanceSlides();
-        };
+        _spotlightTimer.Tick += OnRotationTick;
 
         BuildPlaceholderRows();
         RenderTab();

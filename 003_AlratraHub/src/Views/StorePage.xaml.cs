@@ -222,33 +222,33 @@ public partial class StorePage : ContentPage
     {
       switch (e.PropertyName)
       {
-        case nameof(StorePageViewModel.SelectedTile)
+        case nameof(StoreViewModel.SelectedTile)
              when _viewModel.SelectedTile is { } tile && _zone == Zone.Rows:
           ScrollIntoView(tile);
           UpdateBackdrop();
           RenderLegend();
           break;
-        case nameof(StorePageViewModel.SelectedSimilar) when _zone == Zone.DetailSimilar:
+        case nameof(StoreViewModel.SelectedSimilar) when _zone == Zone.DetailSimilar:
           ScrollToFocus();
           UpdateBackdrop();
           RenderLegend();
           break;
-        case nameof(StorePageViewModel.CurrentSpotlight):
+        case nameof(StoreViewModel.CurrentSpotlight):
           ShowSpotlightAsync();
           if (_zone == Zone.Spotlight || (_viewModel.IsDiscoverTab && _zone == Zone.TopBar))
             UpdateBackdrop();
           RenderLegend();
           break;
-        case nameof(StorePageViewModel.IsLoading) when !_viewModel.IsLoading:
+        case nameof(StoreViewModel.IsLoading) when !_viewModel.IsLoading:
           OnContentLoaded();
           break;
-        case nameof(StorePageViewModel.Tab):
+        case nameof(StoreViewModel.Tab):
           RenderTab();
           break;
-        case nameof(StorePageViewModel.IsPlaceholderVisible):
+        case nameof(StoreViewModel.IsPlaceholderVisible):
           RenderPlaceholder();
           break;
-        case nameof(StorePageViewModel.Detail):
+        case nameof(StoreViewModel.Detail):
           // The old detail's handlers are removed before switching, so a closed detail can no
           // longer drive this page.
           if (_detail != null)

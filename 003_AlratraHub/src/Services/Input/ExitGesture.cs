@@ -53,7 +53,7 @@ public sealed class ExitGesture : IDisposable
         if (!change.PressedChanged) return;
 
         // The Guide button exits at once: no hold is needed.
-        if (change.Button == GamepadButton.Guide && change.IsPressed)
+        if (change.Button == GamepadButton.Home && change.IsPressed)
         {
             Fire();
             return;

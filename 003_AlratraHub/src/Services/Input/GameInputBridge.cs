@@ -159,7 +159,7 @@ public sealed class GameInputBridge : IDisposable
         // The refusal is posted at once so the page's pending request is not left waiting.
         if (_requestingPlayers)
         {
-            _post(InputProtocol.Assign(id, PlayerSetupOutcome.Error));
+            _post(InputProtocol.Assign(id, PlayerSetupOutcome.Busy));
             return;
         }
 
@@ -253,7 +253,7 @@ public sealed class GameInputBridge : IDisposable
         // release still goes through.
         var held = _connected
                    && (!_input.IsGameInputHeld || !e.Change.IsPressed)
-                   && e.Change.Button is not (GamepadButton.Start or GamepadButton.Guide);
+                   && e.Change.Button is not (GamepadButton.Start or GamepadButton.Home);
         if (held) _post(InputProtocol.Button(e.Device, e.Change));
     }
 

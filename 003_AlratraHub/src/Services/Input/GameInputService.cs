@@ -392,20 +392,20 @@ public sealed partial class GameInputService {
             ReportButton(id, GamepadButton.X, Pressed(buttons, GamepadButtons.X));
             ReportButton(id, GamepadButton.Y, Pressed(buttons, GamepadButtons.Y));
 
-            ReportButton(id, GamepadButton.LeftShoulder, Pressed(buttons, GamepadButtons.LeftShoulder));
-            ReportButton(id, GamepadButton.RightShoulder, Pressed(buttons, GamepadButtons.RightShoulder));
-            ReportButton(id, GamepadButton.LeftTrigger, (float)reading.LeftTrigger);
-            ReportButton(id, GamepadButton.RightTrigger, (float)reading.RightTrigger);
+            ReportButton(id, GamepadButton.LB, Pressed(buttons, GamepadButtons.LeftShoulder));
+            ReportButton(id, GamepadButton.RB, Pressed(buttons, GamepadButtons.RightShoulder));
+            ReportButton(id, GamepadButton.LT, (float)reading.LeftTrigger);
+            ReportButton(id, GamepadButton.RT, (float)reading.RightTrigger);
 
-            ReportButton(id, GamepadButton.View, Pressed(buttons, GamepadButtons.View));
-            ReportButton(id, GamepadButton.Menu, Pressed(buttons, GamepadButtons.Menu));
-            ReportButton(id, GamepadButton.LeftThumbstick, Pressed(buttons, GamepadButtons.LeftThumbstick));
-            ReportButton(id, GamepadButton.RightThumbstick, Pressed(buttons, GamepadButtons.RightThumbstick));
+            ReportButton(id, GamepadButton.Select, Pressed(buttons, GamepadButtons.View));
+            ReportButton(id, GamepadButton.Start, Pressed(buttons, GamepadButtons.Menu));
+            ReportButton(id, GamepadButton.LS, Pressed(buttons, GamepadButtons.LeftThumbstick));
+            ReportButton(id, GamepadButton.RS, Pressed(buttons, GamepadButtons.RightThumbstick));
 
-            ReportButton(id, GamepadButton.DpadUp, Pressed(buttons, GamepadButtons.DPadUp));
-            ReportButton(id, GamepadButton.DpadDown, Pressed(buttons, GamepadButtons.DPadDown));
-            ReportButton(id, GamepadButton.DpadLeft, Pressed(buttons, GamepadButtons.DPadLeft));
-            ReportButton(id, GamepadButton.DpadRight, Pressed(buttons, GamepadButtons.DPadRight));
+            ReportButton(id, GamepadButton.DPadUp, Pressed(buttons, GamepadButtons.DPadUp));
+            ReportButton(id, GamepadButton.DPadDown, Pressed(buttons, GamepadButtons.DPadDown));
+            ReportButton(id, GamepadButton.DPadLeft, Pressed(buttons, GamepadButtons.DPadLeft));
+            ReportButton(id, GamepadButton.DPadRight, Pressed(buttons, GamepadButtons.DPadRight));
 
             ReportAxes(id,
                 GamepadState.ApplyDeadzone((float)reading.LeftThumbstickX, StickDeadzone),
@@ -655,13 +655,13 @@ public sealed partial class GameInputService {
             // The first switch is read as the directional pad.
             if (pad.Switches.Length != 0) {
                 GameControllerSwitchPosition hat = pad.Switches[0];
-                ReportButton(pad.Id, GamepadButton.DpadUp,
+                ReportButton(pad.Id, GamepadButton.DPadUp,
                     hat is GameControllerSwitchPosition.Up or GameControllerSwitchPosition.UpRight or GameControllerSwitchPosition.UpLeft ? 1f : 0f);
-                ReportButton(pad.Id, GamepadButton.DpadDown,
+                ReportButton(pad.Id, GamepadButton.DPadDown,
                     hat is GameControllerSwitchPosition.DownRight or GameControllerSwitchPosition.Down or GameControllerSwitchPosition.DownLeft ? 1f : 0f);
-                ReportButton(pad.Id, GamepadButton.DpadLeft,
+                ReportButton(pad.Id, GamepadButton.DPadLeft,
                     hat is GameControllerSwitchPosition.DownLeft or GameControllerSwitchPosition.Left or GameControllerSwitchPosition.UpLeft ? 1f : 0f);
-                ReportButton(pad.Id, GamepadButton.DpadRight,
+                ReportButton(pad.Id, GamepadButton.DPadRight,
                     hat is GameControllerSwitchPosition.UpRight or GameControllerSwitchPosition.Right or GameControllerSwitchPosition.DownRight ? 1f : 0f);
             }
 
@@ -735,30 +735,39 @@ public sealed partial class GameInputService {
         /// </summary>
         public static readonly RawLayout Generic = new([
             GamepadButton.Y, GamepadButton.B, GamepadButton.A, GamepadButton.X,
-            GamepadButton.LeftShoulder, GamepadButton.RightShoulder,
-            GamepadButton.LeftTrigger, GamepadButton.RightTrigger,
-            GamepadButton.View, GamepadButton.Menu,
-            GamepadButton.LeftThumbstick, GamepadButton.RightThumbstick,
-            GamepadButton.Guide,
+            GamepadButton.LB, GamepadButton.RB,
+            GamepadButton.LT, GamepadButton.RT,
+            GamepadButton.Select, GamepadButton.Start,
+            GamepadButton.LS, GamepadButton.RS,
+            GamepadButton.Home,
         ]);
+
+        /// <summary>The layout the controller's own button labels give, or null when none of them is known.</summary>
+        public static RawLayout? FromLabels(RawGameController raw) {
+            var buttons = new GamepadButton?[raw.ButtonCount];
+            for (int index = 0; index < buttons.Length; index++) {
+                buttons[index] = FromLabel(raw.GetButtonLabel(index));
+            }
+            return buttons.Any(button => button is not null) ? new RawLayout(buttons) : null;
+        }
 
         private static GamepadButton? FromLabel(GameControllerButtonLabel label) => label switch {
             GameControllerButtonLabel.XboxA or GameControllerButtonLabel.LetterA or GameControllerButtonLabel.Cross => GamepadButton.A,
             GameControllerButtonLabel.XboxB or GameControllerButtonLabel.LetterB or GameControllerButtonLabel.Circle => GamepadButton.B,
             GameControllerButtonLabel.XboxX or GameControllerButtonLabel.LetterX or GameControllerButtonLabel.Square => GamepadButton.X,
             GameControllerButtonLabel.XboxY or GameControllerButtonLabel.LetterY or GameControllerButtonLabel.Triangle => GamepadButton.Y,
-            GameControllerButtonLabel.XboxLeftBumper or GameControllerButtonLabel.LetterL or GameControllerButtonLabel.LeftBumper => GamepadButton.LeftShoulder,
-            GameControllerButtonLabel.XboxRightBumper or GameControllerButtonLabel.LetterR or GameControllerButtonLabel.RightBumper => GamepadButton.RightShoulder,
-            GameControllerButtonLabel.XboxLeftTrigger or GameControllerButtonLabel.LetterZ or GameControllerButtonLabel.LeftTrigger => GamepadButton.LeftTrigger,
-            GameControllerButtonLabel.XboxRightTrigger or GameControllerButtonLabel.RightTrigger => GamepadButton.RightTrigger,
-            GameControllerButtonLabel.XboxView or GameControllerButtonLabel.Select or GameControllerButtonLabel.Back or GameControllerButtonLabel.Minus => GamepadButton.View,
-            GameControllerButtonLabel.XboxMenu or GameControllerButtonLabel.Menu or GameControllerButtonLabel.Start or GameControllerButtonLabel.Plus => GamepadButton.Menu,
-            GameControllerButtonLabel.XboxLeftStickButton or GameControllerButtonLabel.LeftStickButton => GamepadButton.LeftThumbstick,
-            GameControllerButtonLabel.XboxRightStickButton or GameControllerButtonLabel.RightStickButton => GamepadButton.RightThumbstick,
-            GameControllerButtonLabel.XboxUp or GameControllerButtonLabel.Up => GamepadButton.DpadUp,
-            GameControllerButtonLabel.XboxDown or GameControllerButtonLabel.Down => GamepadButton.DpadDown,
-            GameControllerButtonLabel.XboxLeft or GameControllerButtonLabel.Left => GamepadButton.DpadLeft,
-            GameControllerButtonLabel.XboxRight or GameControllerButtonLabel.Right => GamepadButton.DpadRight,
+            GameControllerButtonLabel.XboxLeftBumper or GameControllerButtonLabel.LetterL or GameControllerButtonLabel.LeftBumper => GamepadButton.LB,
+            GameControllerButtonLabel.XboxRightBumper or GameControllerButtonLabel.LetterR or GameControllerButtonLabel.RightBumper => GamepadButton.RB,
+            GameControllerButtonLabel.XboxLeftTrigger or GameControllerButtonLabel.LetterZ or GameControllerButtonLabel.LeftTrigger => GamepadButton.LT,
+            GameControllerButtonLabel.XboxRightTrigger or GameControllerButtonLabel.RightTrigger => GamepadButton.RT,
+            GameControllerButtonLabel.XboxView or GameControllerButtonLabel.Select or GameControllerButtonLabel.Back or GameControllerButtonLabel.Minus => GamepadButton.Select,
+            GameControllerButtonLabel.XboxMenu or GameControllerButtonLabel.Menu or GameControllerButtonLabel.Start or GameControllerButtonLabel.Plus => GamepadButton.Start,
+            GameControllerButtonLabel.XboxLeftStickButton or GameControllerButtonLabel.LeftStickButton => GamepadButton.LS,
+            GameControllerButtonLabel.XboxRightStickButton or GameControllerButtonLabel.RightStickButton => GamepadButton.RS,
+            GameControllerButtonLabel.XboxUp or GameControllerButtonLabel.Up => GamepadButton.DPadUp,
+            GameControllerButtonLabel.XboxDown or GameControllerButtonLabel.Down => GamepadButton.DPadDown,
+            GameControllerButtonLabel.XboxLeft or GameControllerButtonLabel.Left => GamepadButton.DPadLeft,
+            GameControllerButtonLabel.XboxRight or GameControllerButtonLabel.Right => GamepadButton.DPadRight,
             _ => null,
         };
     }

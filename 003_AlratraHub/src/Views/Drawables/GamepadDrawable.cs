@@ -34,10 +34,10 @@ public sealed class GamepadDrawable : IDrawable
         canvas.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
 
         // Triggers and shoulders across the top.
-        DrawTrigger(canvas, new RectF(90, 8, 130, 24), GamepadButton.LeftTrigger, "LT");
-        DrawTrigger(canvas, new RectF(380, 8, 130, 24), GamepadButton.RightTrigger, "RT");
-        DrawPill(canvas, new RectF(80, 42, 150, 28), GamepadButton.LeftShoulder, "LB");
-        DrawPill(canvas, new RectF(370, 42, 150, 28), GamepadButton.RightShoulder, "RB");
+        DrawTrigger(canvas, new RectF(90, 8, 130, 24), GamepadButton.LT, "LT");
+        DrawTrigger(canvas, new RectF(380, 8, 130, 24), GamepadButton.RT, "RT");
+        DrawPill(canvas, new RectF(80, 42, 150, 28), GamepadButton.LB, "LB");
+        DrawPill(canvas, new RectF(370, 42, 150, 28), GamepadButton.RB, "RB");
 
         // Body.
         canvas.FillColor = Body;
@@ -47,21 +47,21 @@ public sealed class GamepadDrawable : IDrawable
         canvas.DrawRoundedRectangle(30, 82, 540, 230, 110);
 
         // Sticks.
-        DrawStick(canvas, new PointF(150, 165), GamepadAxis.LeftStickX, GamepadAxis.LeftStickY, GamepadButton.LeftStickClick, "LS");
-        DrawStick(canvas, new PointF(380, 250), GamepadAxis.RightStickX, GamepadAxis.RightStickY, GamepadButton.RightStickClick, "RS");
+        DrawStick(canvas, new PointF(150, 165), GamepadAxis.LeftX, GamepadAxis.LeftY, GamepadButton.LS, "LS");
+        DrawStick(canvas, new PointF(380, 250), GamepadAxis.RightX, GamepadAxis.RightY, GamepadButton.RS, "RS");
 
         // D-pad and face buttons.
-        DrawPad(canvas, new RectF(206, 196, 28, 32), GamepadButton.DpadUp, "▲");
-        DrawPad(canvas, new RectF(206, 264, 28, 32), GamepadButton.DpadDown, "▼");
-        DrawPad(canvas, new RectF(170, 232, 32, 28), GamepadButton.DpadLeft, "◀");
-        DrawPad(canvas, new RectF(238, 232, 32, 28), GamepadButton.DpadRight, "▶");
+        DrawPad(canvas, new RectF(206, 196, 28, 32), GamepadButton.DPadUp, "▲");
+        DrawPad(canvas, new RectF(206, 264, 28, 32), GamepadButton.DPadDown, "▼");
+        DrawPad(canvas, new RectF(170, 232, 32, 28), GamepadButton.DPadLeft, "◀");
+        DrawPad(canvas, new RectF(238, 232, 32, 28), GamepadButton.DPadRight, "▶");
         DrawFace(canvas, new PointF(455, 125), GamepadButton.Y, "Y", Color.FromArgb("#FFCC3D"));
         DrawFace(canvas, new PointF(455, 205), GamepadButton.A, "A", Color.FromArgb("#39D98A"));
         DrawFace(canvas, new PointF(415, 165), GamepadButton.X, "X", Color.FromArgb("#38C9F2"));
         DrawFace(canvas, new PointF(495, 165), GamepadButton.B, "B", Color.FromArgb("#FF4D6D"));
-        DrawPill(canvas, new RectF(238, 150, 48, 22), GamepadButton.Back, "SEL", 10);
+        DrawPill(canvas, new RectF(238, 150, 48, 22), GamepadButton.Select, "SEL", 10);
         DrawPill(canvas, new RectF(314, 150, 48, 22), GamepadButton.Start, "START", 10);
-        DrawFace(canvas, new PointF(300, 112), GamepadButton.Guide, "⌂", Accent, 15);
+        DrawFace(canvas, new PointF(300, 112), GamepadButton.Home, "⌂", Accent, 15);
 
         // Pairs with SaveState so the translate and scale do not leak into later drawing on the
         // same canvas.

@@ -1,0 +1,291 @@
+// The host's setup, standing in for the Windows App SDK head (003_AlratraHub/src/WinUI/Program.cs
+// and the MAUI WinUI application it starts), which cannot run here. It does the host's part and no
+// more: Essentials for this machine, one main-thread loop, the MAUI application context, the app's
+// window (created by the app) with the stand-in WinUI window as its platform view, frames, and
+// page-change logging. Program.cs runs it; the tests use it for app-level tests.
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui;
+using Microsoft.Maui.Animations;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
+using Windows.System;
+
+namespace Alratra.Host;
+
+public static class HubHost
+{
+    /// <summary>The frame period: about 60 frames a second.</summary>
+    public static readonly TimeSpan FramePeriod = TimeSpan.FromSeconds(1.0 / 60);
+
+    /// <summary>The data folder when none is given: ALRATRA_HUB_DATA, else ~/.alratra-hub.</summary>
+    public static string DefaultDataDir =>
+        Environment.GetEnvironmentVariable("ALRATRA_HUB_DATA") is { Length: > 0 } dir
+            ? dir
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alratra-hub");
+
+    /// <summary>
+    /// Starts the Hub: installs Essentials over <paramref name="dataDir"/>, starts the main loop,
+    /// builds the app and creates its window there, and starts the frames. Log lines (page changes,
+    /// launcher calls, the app's ILogger output) go to <paramref name="log"/> (standard output by default).
+    /// Essentials and the MAUI application are process-wide: one running hub at a time.
+    /// </summary>
+    public static RunningHub Start(string dataDir, TextWriter? log = null)
+    {
+        log = TextWriter.Synchronized(log ?? Console.Out);
+        var loop = new MainLoop();
+        try
+        {
+            MachineEssentials.Install(Path.GetFullPath(dataDir), typeof(Alratra.Hub.MauiProgram).Assembly, loop, log);
+            var hub = loop.Invoke(() => Create(loop, log));
+            hub.StartFrames();
+            return hub;
+        }
+        catch
+        {
+            loop.Dispose();
+            throw;
+        }
+    }
+
+    // What the MAUI WinUI application does at launch: the application scope, the application and
+    // its handler, then a platform window, its window scope, the app's window and its handler.
+    private static RunningHub Create(MainLoop loop, TextWriter log)
+    {
+        var platformApplication = new HostPlatformApplication();
+        IPlatformApplication.Current = platformApplication;
+
+        var mauiApp = Alratra.Hub.MauiProgram.CreateMauiApp();
+        mauiApp.Services.GetService<ILoggerFactory>()?.AddProvider(new HostLoggerProvider(log));
+
+        var ticker = new FrameTicker();
+        var animations = new AnimationManager(ticker);
+
+        var applicationContext = MakeApplicationScope(new MauiContext(mauiApp.Services), platformApplication);
+        AddAnimations(applicationContext, ticker, animations);
+        platformApplication.Services = applicationContext.Services;
+        var application = applicationContext.Services.GetRequiredService<IApplication>();
+        platformApplication.Application = application;
+        SetHandler(application, new HostApplicationHandler(platformApplication), applicationContext);
+
+        var nativeWindow = new Microsoft.UI.Xaml.Window();
+        var windowContext = MakeWindowScope(applicationContext, nativeWindow, out var windowScope);
+        AddAnimations(windowContext, ticker, animations);
+        var window = (Window)application.CreateWindow(new ActivationState(windowContext));
+
+        var hub = new RunningHub(loop, mauiApp, platformApplication, (Application)application, window, nativeWindow,
+            windowScope, ticker, log);
+        SetHandler(window, new StandInWindowHandler(nativeWindow), windowContext);
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+        return hub;
+    }
+
+    // ElementExtensions.SetApplicationHandler / SetWindowHandler of the Windows head.
+    private static void SetHandler(IElement element, IElementHandler handler, IMauiContext context)
+    {
+        handler.SetMauiContext(context);
+        element.Handler = handler;
+        if (handler.VirtualView != element) handler.SetVirtualView(element);
+    }
+
+    // The animation manager and ticker the platform provides, scoped to the app's contexts.
+    private static void AddAnimations(IMauiContext context, ITicker ticker, IAnimationManager animations)
+    {
+        AddSpecific(context, ticker);
+        AddSpecific(context, animations);
+    }
+
+    // MauiContextExtensions.MakeApplicationScope / MakeWindowScope and MauiContext.AddSpecific are
+    // internal to Microsoft.Maui: called by reflection.
+    private static readonly Type ContextExtensions =
+        typeof(MauiContext).Assembly.GetType("Microsoft.Maui.MauiContextExtensions", throwOnError: true)!;
+
+    private static IMauiContext MakeApplicationScope(IMauiContext context, object platformApplication) =>
+        (IMauiContext)Internal(ContextExtensions, "MakeApplicationScope").Invoke(null, [context, platformApplication])!;
+
+    private static IMauiContext MakeWindowScope(IMauiContext context, object platformWindow, out IServiceScope scope)
+    {
+        object?[] args = [context, platformWindow, null];
+        var windowContext = (IMauiContext)Internal(ContextExtensions, "MakeWindowScope").Invoke(null, args)!;
+        scope = (IServiceScope)args[2]!;
+        return windowContext;
+    }
+
+    private static void AddSpecific<TService>(IMauiContext context, TService service) where TService : class =>
+        Internal(typeof(MauiContext), "AddSpecific").MakeGenericMethod(typeof(TService)).Invoke(context, [service]);
+
+    private static MethodInfo Internal(Type type, string name) =>
+        type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance)
+        ?? throw new MissingMethodException(type.FullName, name);
+}
+
+/// <summary>A started Hub: its main loop, app, window and the stand-in WinUI window.</summary>
+public sealed class RunningHub : IDisposable
+{
+    private readonly IServiceScope _windowScope;
+    private readonly FrameTicker _ticker;
+    private readonly TextWriter _log;
+    private readonly HashSet<Shell> _shells = [];
+    private IDisposable? _frames;
+    private Page? _lastPage;
+    private string? _lastLine;
+
+    internal RunningHub(MainLoop loop, MauiApp mauiApp, HostPlatformApplication platformApplication, Application application,
+        Window window, Microsoft.UI.Xaml.Window nativeWindow, IServiceScope windowScope, FrameTicker ticker, TextWriter log)
+    {
+        Loop = loop;
+        MauiApp = mauiApp;
+        PlatformApplication = platformApplication;
+        Application = application;
+        Window = window;
+        NativeWindow = nativeWindow;
+        _windowScope = windowScope;
+        _ticker = ticker;
+        _log = log;
+
+        window.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Window.Page)) OnPageChanged();
+        };
+        window.ModalPushed += (_, _) => OnPageChanged();
+        window.ModalPopped += (_, _) => OnPageChanged();
+        OnPageChanged();
+    }
+
+    public MainLoop Loop { get; }
+
+    public MauiApp MauiApp { get; }
+
+    public HostPlatformApplication PlatformApplication { get; }
+
+    /// <summary>The app's services (the application scope).</summary>
+    public IServiceProvider Services => PlatformApplication.Services;
+
+    public Application Application { get; }
+
+    /// <summary>The app's window.</summary>
+    public Window Window { get; }
+
+    /// <summary>The stand-in WinUI window behind the app's window.</summary>
+    public Microsoft.UI.Xaml.Window NativeWindow { get; }
+
+    /// <summary>Frames raised so far.</summary>
+    public long Frames { get; private set; }
+
+    /// <summary>Raised on the loop with the page now shown (see <see cref="CurrentPage"/>).</summary>
+    public event Action<Page>? PageChanged;
+
+    /// <summary>The page shown: the top modal page, else the Shell's current page, else the window's page. Read it on the loop.</summary>
+    public Page? CurrentPage =>
+        Window.Page?.Navigation.ModalStack.LastOrDefault()
+        ?? (Window.Page is Shell shell ? shell.CurrentPage ?? shell : Window.Page);
+
+    /// <summary>Runs work on the main loop and waits for it.</summary>
+    public void Invoke(Action work) => Loop.Invoke(work);
+
+    /// <summary>Runs work on the main loop and waits for its result.</summary>
+    public T Invoke<T>(Func<T> work) => Loop.Invoke(work);
+
+    /// <summary>Runs asynchronous work on the main loop; its awaits resume there.</summary>
+    public Task RunAsync(Func<Task> work) => Loop.RunAsync(work);
+
+    /// <summary>Runs asynchronous work on the main loop; its awaits resume there.</summary>
+    public Task<T> RunAsync<T>(Func<Task<T>> work) => Loop.RunAsync(work);
+
+    /// <summary>A key typed on the window: key down then key up, on the main loop. Returns whether the key down was handled.</summary>
+    public bool PressKey(VirtualKey key) => Loop.Invoke(() =>
+    {
+        bool handled = NativeWindow.RaiseKeyDown(key);
+        NativeWindow.RaiseKeyUp(key);
+        return handled;
+    });
+
+    /// <summary>Waits until the page shown is a <typeparamref name="TPage"/>.</summary>
+    public async Task<TPage> WaitForPageAsync<TPage>(TimeSpan timeout) where TPage : Page
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (true)
+        {
+            if (Invoke(() => CurrentPage) is TPage page) return page;
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException($"{typeof(TPage).Name} not shown within {timeout}; showing {Invoke(() => CurrentPage)?.GetType().Name ?? "nothing"}.");
+            await Task.Delay(20);
+        }
+    }
+
+    internal void StartFrames() => _frames = Loop.StartFrames(HubHost.FramePeriod, () =>
+    {
+        Frames++;
+        Microsoft.UI.Xaml.Media.CompositionTarget.RaiseRendering();
+        _ticker.OnFrame();
+    });
+
+    /// <summary>Stops the frames, disposes the app's services and stops the main loop.</summary>
+    public void Dispose()
+    {
+        _frames?.Dispose();
+        try
+        {
+            Loop.Invoke(() =>
+            {
+                _windowScope.Dispose();
+                MauiApp.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            });
+        }
+        finally
+        {
+            if (IPlatformApplication.Current == PlatformApplication) IPlatformApplication.Current = null;
+            Loop.Dispose();
+        }
+    }
+
+    // Logged after the change has settled (the new page parented to the window), once per page shown.
+    private void OnPageChanged() => Loop.Post(() =>
+    {
+        if (Window.Page is Shell shell)
+        {
+            if (_shells.Add(shell)) shell.Navigated += (_, _) => OnPageChanged();
+            // As the platform's Shell view does when it shows a section: its current content's page is made.
+            if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content) content.GetOrCreateContent();
+        }
+
+        if (CurrentPage is { } page) LogPage("page", page);
+    });
+
+    private void LogPage(string what, Page page)
+    {
+        string route = Window.Page is Shell shell && shell.CurrentState?.Location is { } location ? $" route: {location}" : "";
+        string line = $"{what}: {page.GetType().Name}{route}";
+        if (page == _lastPage && line == _lastLine) return;
+        _lastPage = page;
+        _lastLine = line;
+        _log.WriteLine(line);
+        PageChanged?.Invoke(page);
+    }
+}
+
+/// <summary>Writes the app's ILogger output to the host's log.</summary>
+internal sealed class HostLoggerProvider(TextWriter log) : ILoggerProvider
+{
+    public ILogger CreateLogger(string categoryName) => new HostLogger(log, categoryName[(categoryName.LastIndexOf('.') + 1)..]);
+
+    public void Dispose()
+    {
+    }
+
+    private sealed class HostLogger(TextWriter log, string category) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (!IsEnabled(logLevel)) return;
+            log.WriteLine($"{logLevel.ToString().ToLowerInvariant()}: {category}: {formatter(state, exception)}");
+            if (exception is not null) log.WriteLine($"    {exception.GetType().Name}: {exception.Message}");
+        }
+    }
+}
