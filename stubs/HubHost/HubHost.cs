@@ -57,6 +57,8 @@ public static class HubHost
         IPlatformApplication.Current = platformApplication;
 
         var mauiApp = Alratra.Hub.MauiProgram.CreateMauiApp();
+        // The app's ILogger output, written to the log. While the app configures no logging, MAUI's
+        // builder gives a null logger factory and nothing is written.
         mauiApp.Services.GetService<ILoggerFactory>()?.AddProvider(new HostLoggerProvider(log));
 
         var ticker = new FrameTicker();
@@ -72,10 +74,9 @@ public static class HubHost
         var nativeWindow = new Microsoft.UI.Xaml.Window();
         var windowContext = MakeWindowScope(applicationContext, nativeWindow, out var windowScope);
         AddAnimations(windowContext, ticker, animations);
+        var hub = new RunningHub(loop, mauiApp, platformApplication, (Application)application, nativeWindow, windowScope, ticker, log);
         var window = (Window)application.CreateWindow(new ActivationState(windowContext));
-
-        var hub = new RunningHub(loop, mauiApp, platformApplication, (Application)application, window, nativeWindow,
-            windowScope, ticker, log);
+        hub.SetWindow(window);
         SetHandler(window, new StandInWindowHandler(nativeWindow), windowContext);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
@@ -129,29 +130,42 @@ public sealed class RunningHub : IDisposable
     private readonly TextWriter _log;
     private readonly HashSet<Shell> _shells = [];
     private IDisposable? _frames;
+    private bool _disposed;
     private Page? _lastPage;
     private string? _lastLine;
 
     internal RunningHub(MainLoop loop, MauiApp mauiApp, HostPlatformApplication platformApplication, Application application,
-        Window window, Microsoft.UI.Xaml.Window nativeWindow, IServiceScope windowScope, FrameTicker ticker, TextWriter log)
+        Microsoft.UI.Xaml.Window nativeWindow, IServiceScope windowScope, FrameTicker ticker, TextWriter log)
     {
         Loop = loop;
         MauiApp = mauiApp;
         PlatformApplication = platformApplication;
         Application = application;
-        Window = window;
         NativeWindow = nativeWindow;
         _windowScope = windowScope;
         _ticker = ticker;
         _log = log;
+        // A page given to the window is a page change as it is set (it may be replaced while it
+        // appears, as the app does while creating its window); other pages when they appear. Pages
+        // in a Shell are logged when the Shell has navigated, with the route.
+        application.DescendantAdded += (_, e) =>
+        {
+            if (e.Element is Page { Parent: Microsoft.Maui.Controls.Window } page && page is not Shell) LogPage(page);
+        };
+        application.PageAppearing += (_, page) =>
+        {
+            if (ShellOf(page) is null) LogPage(page);
+        };
+    }
 
+    internal void SetWindow(Window window)
+    {
+        Window = window;
         window.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Window.Page)) OnPageChanged();
+            if (e.PropertyName == nameof(Window.Page)) Loop.Post(ShowShellContent);
         };
-        window.ModalPushed += (_, _) => OnPageChanged();
-        window.ModalPopped += (_, _) => OnPageChanged();
-        OnPageChanged();
+        Loop.Post(ShowShellContent);
     }
 
     public MainLoop Loop { get; }
@@ -166,7 +180,7 @@ public sealed class RunningHub : IDisposable
     public Application Application { get; }
 
     /// <summary>The app's window.</summary>
-    public Window Window { get; }
+    public Window Window { get; private set; } = null!;
 
     /// <summary>The stand-in WinUI window behind the app's window.</summary>
     public Microsoft.UI.Xaml.Window NativeWindow { get; }
@@ -225,39 +239,44 @@ public sealed class RunningHub : IDisposable
     /// <summary>Stops the frames, disposes the app's services and stops the main loop.</summary>
     public void Dispose()
     {
+        if (_disposed) return;
+        _disposed = true;
         _frames?.Dispose();
         try
         {
-            Loop.Invoke(() =>
+            Loop.RunAsync(async () =>
             {
                 _windowScope.Dispose();
-                MauiApp.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            });
+                await MauiApp.DisposeAsync();
+            }).Wait(TimeSpan.FromSeconds(10));
         }
         finally
         {
-            if (IPlatformApplication.Current == PlatformApplication) IPlatformApplication.Current = null;
+            if (IPlatformApplication.Current == PlatformApplication) IPlatformApplication.Current = null!;
             Loop.Dispose();
         }
     }
 
-    // Logged after the change has settled (the new page parented to the window), once per page shown.
-    private void OnPageChanged() => Loop.Post(() =>
+    // What the platform's Shell view does when it shows a Shell or navigates in it: the current
+    // content's page is made (once the Shell is the window's page, so it finds the window's services).
+    private void ShowShellContent()
     {
-        if (Window.Page is Shell shell)
-        {
-            if (_shells.Add(shell)) shell.Navigated += (_, _) => OnPageChanged();
-            // As the platform's Shell view does when it shows a section: its current content's page is made.
-            if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content) content.GetOrCreateContent();
-        }
+        if (Window.Page is not Shell shell) return;
+        if (_shells.Add(shell)) shell.Navigated += (_, _) => ShowShellContent();
+        if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content) content.GetOrCreateContent();
+        if (CurrentPage is { } page) LogPage(page);
+    }
 
-        if (CurrentPage is { } page) LogPage("page", page);
-    });
-
-    private void LogPage(string what, Page page)
+    private static Shell? ShellOf(Element? element)
     {
-        string route = Window.Page is Shell shell && shell.CurrentState?.Location is { } location ? $" route: {location}" : "";
-        string line = $"{what}: {page.GetType().Name}{route}";
+        while (element is not null and not Shell) element = element.Parent;
+        return element as Shell;
+    }
+
+    private void LogPage(Page page)
+    {
+        string route = ShellOf(page)?.CurrentState?.Location is { } location ? $" route: {location}" : "";
+        string line = $"page: {page.GetType().Name}{route}";
         if (page == _lastPage && line == _lastLine) return;
         _lastPage = page;
         _lastLine = line;
