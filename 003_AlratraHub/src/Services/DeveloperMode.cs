@@ -18,7 +18,8 @@ public sealed class DeveloperMode
         _session = session;
     }
 
-    public static bool IsSupported => OperatingSystem.IsWindows();
+    // Linux runs the plain net10.0 build that stands in for the Windows head.
+    public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsLinux();
 
     /// <summary>
     /// The feature is available only on a supported platform and only while signed into a
