@@ -18,6 +18,8 @@ public sealed class HubCollection : ICollectionFixture<MarketplaceFixture>
 internal sealed class HubRun : IDisposable
 {
     private readonly TempDir _data = new();
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _syncLog;
 
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
@@ -25,13 +27,19 @@ internal sealed class HubRun : IDisposable
     {
         if (profile is not null)
             new ProfileStore(_data["appdata/profiles"]).Link(profile);
-        Hub = HubHost.Start(_data.Path, TextWriter.Null);
+        Hub = HubHost.Start(_data.Path, _syncLog = TextWriter.Synchronized(_log));
         Hub.RunAsync(() => Hub.Services.GetRequiredService<StoreSession>().SetServerUrlAsync(server.Url)).Wait();
     }
 
     public RunningHub Hub { get; }
 
     public string DataDir => _data.Path;
+
+    /// <summary>What the host logged so far (page changes, launcher calls, the app's log).</summary>
+    public string Log
+    {
+        get { lock (_syncLog) return _log.ToString(); }
+    }
 
     public static HubRun Start(MarketplaceFixture server, PlayerProfile? profile = null) => new(server, profile);
 
