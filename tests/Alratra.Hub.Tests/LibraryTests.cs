@@ -93,10 +93,12 @@ public class LibraryTests(MarketplaceFixture server)
     public async Task Browse_lists_each_game_once_at_its_newest_version_and_keys_and_a_controller_move_the_selection()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var (_, vm) = await LibraryAsync(run, Package("a.game", "1.0.0"), Package("a.game", "1.2.0"), Package("b.game", "1.0.0"));
+        var (page, vm) = await LibraryAsync(run, Package("a.game", "1.0.0"), Package("a.game", "1.2.0"), Package("b.game", "1.0.0"));
 
-        var tiles = run.Hub.Invoke(() => vm.Tiles.Select(t => (t.Game.Id, t.Game.Version, t.HasCover)).ToList());
-        Assert.Equal([("a.game", "1.2.0", true), ("b.game", "1.0.0", true)], tiles);
+        var tiles = run.Hub.Invoke(() => vm.Tiles.Select(t => (t.Game.Id, t.Game.Version)).ToList());
+        Assert.Equal([("a.game", "1.2.0"), ("b.game", "1.0.0")], tiles);
+        var art = run.Hub.Invoke(() => ((Grid)((Border)page.FindByName<HorizontalStackLayout>("TileRow").Children[0]).Content).Children.OfType<Image>().First().Source);
+        Assert.Equal(Path.Combine(run.DataDir, "appdata/games/a.game/1.2.0/cover.png"), (art as FileImageSource)?.File);
         Assert.Equal("a.game", run.Hub.Invoke(() => vm.SelectedTile?.Game.Id));
         Assert.True(run.Hub.PressKey(VirtualKey.Right));
         Assert.Equal("b.game", run.Hub.Invoke(() => vm.SelectedTile?.Game.Id));
