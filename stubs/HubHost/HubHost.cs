@@ -9,7 +9,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Platform;
 using Windows.System;
 
 namespace Alratra.Host;
@@ -48,6 +50,15 @@ public static class HubHost
             throw;
         }
     }
+
+    // The platform's view focus (ViewHandler.MapFocus on Windows): a view's focus request goes to its
+    // platform view. MAUI's plain net10.0 build leaves the request unanswered, and Focus() then
+    // throws for any view with a handler.
+    static HubHost() => ViewHandler.ViewCommandMapper.ModifyMapping(nameof(IView.Focus), (handler, _, args, _) =>
+    {
+        if (args is FocusRequest request)
+            request.TrySetResult(handler.PlatformView is Microsoft.UI.Xaml.UIElement element && element.Focus(Microsoft.UI.Xaml.FocusState.Programmatic));
+    });
 
     // What the MAUI WinUI application does at launch: the application scope, the application and
     // its handler, then a platform window, its window scope, the app's window and its handler.
@@ -281,7 +292,20 @@ public sealed class RunningHub : IDisposable
         _lastPage = page;
         _lastLine = line;
         _log.WriteLine(line);
+        ConnectAppViews(page);
         PageChanged?.Invoke(page);
+    }
+
+    // What the platform's page view does with a shown page: its views get their handlers and
+    // platform views. Only the app's own handlers (ConfigureMauiHandlers) make a platform view here,
+    // since MAUI's built-in controls have none on plain net10.0, so only those views are connected.
+    private void ConnectAppViews(Page page)
+    {
+        if (Window?.Handler?.MauiContext is not { } context) return;
+        foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
+            if (view.Handler is null && context.Handlers.GetHandlerType(view.GetType()) is { } type
+                && type.Assembly == typeof(Alratra.Hub.MauiProgram).Assembly)
+                view.ToHandler(context);
     }
 }
 
