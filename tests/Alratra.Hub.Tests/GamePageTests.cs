@@ -3,8 +3,8 @@ using Alratra.Hub.Core.Models;
 using Alratra.Hub.Core.Play;
 using Alratra.Hub.Core.Services;
 using Alratra.Hub.Core.Store;
-using Alratra.Marketplace;
 using Alratra.Hub.Views;
+using Alratra.Marketplace;
 using Microsoft.Maui.Controls;
 using Microsoft.Web.WebView2.Core;
 using Windows.Gaming.Input;
@@ -53,8 +53,8 @@ public class GamePageTests(MarketplaceFixture server)
         core.PostedMessages.Select(m => JsonDocument.Parse(m).RootElement).Where(m => m.GetProperty("t").GetString() == type).ToList();
 
     /// <summary>Waits for the count-th message of a type the Hub posted to the game.</summary>
-    private static Task<JsonElement> PostedAsync(CoreWebView2 core, string type, int count = 1) =>
-        Until(() => Posted(core, type) is { } found && found.Count >= count ? (JsonElement?)found[count - 1] : null).ContinueWith(t => t.Result!.Value);
+    private static async Task<JsonElement> PostedAsync(CoreWebView2 core, string type, int count = 1) =>
+        (await Until(() => Posted(core, type) is { Count: var n } found && n >= count ? (JsonElement?)found[count - 1] : null)).Value;
 
     private static void Press(Gamepad pad, GamepadButtons buttons) => pad.SetReading(new GamepadReading { Buttons = buttons });
 
@@ -302,15 +302,16 @@ public class GamePageTests(MarketplaceFixture server)
         DeviceView Device() => server.State.Devices().Single(d => d.DeviceId == deviceId);
         await Until(() => server.State.Devices().Any(d => d.DeviceId == deviceId));
 
+        var before = CoreWebView2.Active;
         server.State.QueueCommand(deviceId, "launch", game.Id);
         var page = await run.PageAsync<GamePage>();
         Assert.Equal(game.Name, run.Hub.Invoke(() => page.Title));
-        var core = await Until(() => CoreWebView2.Active.FirstOrDefault());
+        var core = await Until(() => CoreWebView2.Active.FirstOrDefault(c => !before.Contains(c)));
 
         server.State.QueueCommand(deviceId, "stop", game.Id);
         await run.PageAsync<LibraryPage>();
         Assert.Equal(game.Id, Device().Running?.PackageId);
-        Assert.True(core.IsClosed);
+        await Until(() => core.IsClosed);
         await Until(() => server.State.Commands(deviceId).All(c => c.State == "succeeded"));
     }
 
