@@ -36,22 +36,14 @@ public class DeviceAgentTests(MarketplaceFixture server) : IClassFixture<Marketp
             new PlaySessionTracker(sessions, client, _device, NullLogger<PlaySessionTracker>.Instance),
             NullLogger<DeviceAgent>.Instance, TimeSpan.FromMilliseconds(100));
         agent.Start();
-        await Until(() => server.State.Devices().FirstOrDefault(d => d.DeviceId == _device.Id));
+        await Poll.Until(() => server.State.Devices().FirstOrDefault(d => d.DeviceId == _device.Id));
         return agent;
-    }
-
-    private static async Task<T> Until<T>(Func<T?> probe)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < deadline; await Task.Delay(50))
-            if (probe() is { } found)
-                return found;
-        throw new TimeoutException("The condition was not met in time.");
     }
 
     private Task<CommandView> RunAsync(string kind, string packageId)
     {
         var queued = server.State.QueueCommand(_device.Id, kind, packageId);
-        return Until(() => server.State.Commands(_device.Id).FirstOrDefault(c => c.Id == queued.Id && c.State != "pending"));
+        return Poll.Until(() => server.State.Commands(_device.Id).FirstOrDefault(c => c.Id == queued.Id && c.State != "pending"));
     }
 
     [Fact]
@@ -97,7 +89,7 @@ public class DeviceAgentTests(MarketplaceFixture server) : IClassFixture<Marketp
 
         await StartAgentAsync(sessions);
 
-        await Until(() => server.State.Devices().Single(d => d.DeviceId == _device.Id).Sessions.FirstOrDefault(s => s.Id == "s1"));
+        await Poll.Until(() => server.State.Devices().Single(d => d.DeviceId == _device.Id).Sessions.FirstOrDefault(s => s.Id == "s1"));
         for (var i = 0; i < 100 && await sessions.CountClosedAsync(_device.Id) > 0; i++)
             await Task.Delay(50);
         Assert.Equal(0, await sessions.CountClosedAsync(_device.Id));

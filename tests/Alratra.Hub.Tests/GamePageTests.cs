@@ -5,7 +5,6 @@ using Alratra.Hub.Core.Services;
 using Alratra.Hub.Core.Store;
 using Alratra.Hub.Views;
 using Alratra.Marketplace;
-using Microsoft.Maui.Controls;
 using Microsoft.Web.WebView2.Core;
 using Windows.Gaming.Input;
 using Windows.System;
@@ -16,33 +15,12 @@ namespace Alratra.Hub.Tests;
 [Collection(HubCollection.Name)]
 public class GamePageTests(MarketplaceFixture server)
 {
-    private static async Task<T> Until<T>(Func<T?> probe)
-    {
-        for (var deadline = DateTime.UtcNow + HubRun.Timeout; DateTime.UtcNow < deadline; await Task.Delay(20))
-            if (probe() is { } found && found is not false)
-                return found;
-        throw new TimeoutException("The condition was not met in time.");
-    }
-
-    private static InstalledGame Install(HubRun run, string id, bool development = false)
-    {
-        var dir = Path.Combine(run.DataDir, "appdata/games", id, "1.0.0");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "index.html"), "<html></html>");
-        File.WriteAllText(Path.Combine(dir, "manifest.json"),
-            JsonSerializer.Serialize(new { id, name = "Game " + id, version = "1.0.0", entry = "index.html", players = new { min = 1, max = 4 } }));
-        var manifest = new GameManifest { Id = id, Name = "Game " + id, Version = "1.0.0", Players = new GamePlayers { Max = 4 } };
-        return new InstalledGame(manifest, dir) { IsDevelopment = development };
-    }
-
     /// <summary>Opens the game's route from the library and waits for the game's browser to navigate.</summary>
     private static async Task<(GamePage Page, CoreWebView2 Core)> OpenAsync(HubRun run, InstalledGame game)
     {
-        await run.PageAsync<LibraryPage>();
         var before = CoreWebView2.Active;
-        await run.Hub.RunAsync(() => Shell.Current.GoToAsync(GamePage.Route, new ShellNavigationQueryParameters { [GamePage.GameParameter] = game }));
-        var page = await run.PageAsync<GamePage>();
-        var core = await Until(() => CoreWebView2.Active.FirstOrDefault(c => !before.Contains(c) && c.Navigations.Count > 0));
+        var page = await run.OpenAsync<GamePage>(GamePage.Route, new ShellNavigationQueryParameters { [GamePage.GameParameter] = game });
+        var core = await Poll.Until(() => CoreWebView2.Active.FirstOrDefault(c => !before.Contains(c) && c.Navigations.Count > 0));
         return (page, core);
     }
 
@@ -54,7 +32,7 @@ public class GamePageTests(MarketplaceFixture server)
 
     /// <summary>Waits for the count-th message of a type the Hub posted to the game.</summary>
     private static async Task<JsonElement> PostedAsync(CoreWebView2 core, string type, int count = 1) =>
-        (await Until(() => Posted(core, type) is { Count: var n } found && n >= count ? (JsonElement?)found[count - 1] : null)).Value;
+        (await Poll.Until(() => Posted(core, type) is { Count: var n } found && n >= count ? found : null))[count - 1];
 
     private static void Press(Gamepad pad, GamepadButtons buttons) => pad.SetReading(new GamepadReading { Buttons = buttons });
 
@@ -62,7 +40,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task Opening_a_game_maps_its_folder_seals_its_origin_and_navigates_to_its_entry()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var game = Install(run, "dev.test.open");
+        var game = run.InstallGame("dev.test.open");
         run.Service<GameStorageResets>().Request(game.Id);
 
         var (_, core) = await OpenAsync(run, game);
@@ -80,7 +58,7 @@ public class GamePageTests(MarketplaceFixture server)
 
         // A development build: DevTools on and the cache off.
         Send(run, core, new { t = "exit" });
-        var dev = await OpenAsync(run, Install(run, "dev.test.devbuild", development: true));
+        var dev = await OpenAsync(run, run.InstallGame("dev.test.devbuild", development: true));
         Assert.True(dev.Core.Settings.AreDevToolsEnabled);
         Assert.Contains(dev.Core.DevToolsCalls, c => c.MethodName == "Network.setCacheDisabled");
     }
@@ -89,7 +67,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task The_bridge_greets_the_game_and_carries_controller_input_both_ways()
     {
         using var run = HubRun.Start(server, HubRun.Profile("bridgeuser"));
-        var (_, core) = await OpenAsync(run, Install(run, "dev.test.bridge"));
+        var (_, core) = await OpenAsync(run, run.InstallGame("dev.test.bridge"));
         var pad = Gamepad.Connect("Pad One");
         try
         {
@@ -126,7 +104,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task The_pause_menu_opens_from_escape_select_or_the_game_and_resumes_reassigns_and_reloads()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var (page, core) = await OpenAsync(run, Install(run, "dev.test.pause", development: true));
+        var (page, core) = await OpenAsync(run, run.InstallGame("dev.test.pause", development: true));
         var menu = Overlay<PauseMenuOverlay>(run, page);
         var pad = Gamepad.Connect();
         try
@@ -157,7 +135,7 @@ public class GamePageTests(MarketplaceFixture server)
             run.Hub.PressKey(VirtualKey.Down);
             run.Hub.PressKey(VirtualKey.Enter);
             var join = Overlay<PlayerJoinOverlay>(run, page);
-            await Until(() => run.Hub.Invoke(() => join.IsVisible));
+            await run.UntilAsync(() => join.IsVisible);
             Press(pad, GamepadButtons.A);
             await PostedAsync(core, "resume", 3);
             Press(pad, GamepadButtons.None);
@@ -182,7 +160,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task The_exit_item_the_exit_gestures_and_the_games_exit_return_to_the_library_and_close_the_game()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var game = Install(run, "dev.test.leave");
+        var game = run.InstallGame("dev.test.leave");
         var pad = Gamepad.Connect();
         var generic = RawGameController.Connect("Generic Pad", 0x1234, 0x0001, 13, 1, 4);
         try
@@ -192,7 +170,7 @@ public class GamePageTests(MarketplaceFixture server)
                 var (_, core) = await OpenAsync(run, game);
                 leave(core);
                 await run.PageAsync<LibraryPage>();
-                await Until(() => core.IsClosed);
+                await Poll.Until(() => core.IsClosed);
             }
 
             await LeavesBy(_ =>
@@ -218,7 +196,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task A_players_request_seats_controllers_that_press_a_and_answers_cancel_and_too_few()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var (page, core) = await OpenAsync(run, Install(run, "dev.test.join"));
+        var (page, core) = await OpenAsync(run, run.InstallGame("dev.test.join"));
         var join = Overlay<PlayerJoinOverlay>(run, page);
         var pad = Gamepad.Connect();
         try
@@ -252,7 +230,7 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task A_keyboard_request_opens_the_on_screen_keyboard_in_its_mode_and_reports_typing_and_the_result()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var (page, core) = await OpenAsync(run, Install(run, "dev.test.text"));
+        var (page, core) = await OpenAsync(run, run.InstallGame("dev.test.text"));
         var keyboard = Overlay<OnScreenKeyboard>(run, page);
         Send(run, core, new { t = "init" });
         await PostedAsync(core, "hello");
@@ -279,12 +257,12 @@ public class GamePageTests(MarketplaceFixture server)
     {
         using var run = HubRun.Start(server, HubRun.Profile());
         var sessions = run.Service<PlaySessionTracker>();
-        var (_, core) = await OpenAsync(run, Install(run, "dev.test.session"));
-        Assert.Equal("dev.test.session", (await Until(() => sessions.Current)).PackageId);
+        var (_, core) = await OpenAsync(run, run.InstallGame("dev.test.session"));
+        Assert.Equal("dev.test.session", (await Poll.Until(() => sessions.Current)).PackageId);
         Send(run, core, new { t = "exit" });
-        await Until(() => sessions.Current is null);
+        await Poll.Until(() => sessions.Current is null);
 
-        var dev = await OpenAsync(run, Install(run, "dev.test.devsession", development: true));
+        var dev = await OpenAsync(run, run.InstallGame("dev.test.devsession", development: true));
         await Task.Delay(200);
         Assert.Null(sessions.Current);
     }
@@ -294,32 +272,31 @@ public class GamePageTests(MarketplaceFixture server)
     public async Task A_launch_command_opens_the_installed_game_the_agent_reports_it_running_and_a_stop_closes_it()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var game = Install(run, "dev.test.remote");
+        var game = run.InstallGame("dev.test.remote");
         await run.PageAsync<LibraryPage>();
-        var name = "r" + Guid.NewGuid().ToString("N")[..12];
-        await run.Hub.RunAsync(() => run.Service<MarketplaceClient>().SignUpAsync(name, name + "@test.local", "secret1", "hub"));
+        await run.SignInAsync();
         var deviceId = run.Service<IDeviceDescriptor>().Id;
         DeviceView Device() => server.State.Devices().Single(d => d.DeviceId == deviceId);
-        await Until(() => server.State.Devices().Any(d => d.DeviceId == deviceId));
+        await Poll.Until(() => server.State.Devices().Any(d => d.DeviceId == deviceId));
 
         var before = CoreWebView2.Active;
         server.State.QueueCommand(deviceId, "launch", game.Id);
         var page = await run.PageAsync<GamePage>();
         Assert.Equal(game.Name, run.Hub.Invoke(() => page.Title));
-        var core = await Until(() => CoreWebView2.Active.FirstOrDefault(c => !before.Contains(c)));
+        var core = await Poll.Until(() => CoreWebView2.Active.FirstOrDefault(c => !before.Contains(c)));
 
         server.State.QueueCommand(deviceId, "stop", game.Id);
         await run.PageAsync<LibraryPage>();
         Assert.Equal(game.Id, Device().Running?.PackageId);
-        await Until(() => core.IsClosed);
-        await Until(() => server.State.Commands(deviceId).All(c => c.State == "succeeded"));
+        await Poll.Until(() => core.IsClosed);
+        await Poll.Until(() => server.State.Commands(deviceId).All(c => c.State == "succeeded"));
     }
 
     [Fact]
     public async Task Malformed_unknown_foreign_or_non_string_messages_get_no_answer_and_bad_fields_read_as_zero()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var (_, core) = await OpenAsync(run, Install(run, "dev.test.protocol"));
+        var (_, core) = await OpenAsync(run, run.InstallGame("dev.test.protocol"));
 
         run.Hub.Invoke(() => core.DeliverWebMessage("{oops"));
         Send(run, core, new { t = "dance" });

@@ -46,23 +46,6 @@ public class LibraryTests(MarketplaceFixture server)
         return (page, vm);
     }
 
-    private static Task SignInAsync(HubRun run, string? name = null)
-    {
-        var client = run.Service<MarketplaceClient>();
-        name ??= "u" + Guid.NewGuid().ToString("N")[..12];
-        return run.Hub.RunAsync(async () =>
-        {
-            try { await client.SignUpAsync(name, name + "@test.local", "secret1", "box"); }
-            catch (MarketplaceException) { await client.SignInAsync(name + "@test.local", "secret1", "box"); }
-        });
-    }
-
-    private static async Task Until(Func<bool> probe)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); !probe(); await Task.Delay(25))
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition was not met in time.");
-    }
-
     private static HubMenuOverlay Menu(HubRun run, LibraryPage page) => run.Hub.Invoke(() => page.FindByName<HubMenuOverlay>("Menu"));
 
     private static string MenuText(HubRun run, LibraryPage page) => run.Hub.Invoke(() =>
@@ -74,20 +57,11 @@ public class LibraryTests(MarketplaceFixture server)
         ? menu.FindByName<VerticalStackLayout>("Items").Children.OfType<Button>() : [];
 
     // Taps the open menu's item with that label, waiting for it to open.
-    private static async Task ChooseAsync(HubRun run, LibraryPage page, string label)
-    {
-        Button? item = null;
-        await Until(() => (item = run.Hub.Invoke(() => Items(page).FirstOrDefault(b => b.Text == label))) is not null);
-        run.Hub.Invoke(() => ((IButtonController)item!).SendClicked());
-    }
+    private static async Task ChooseAsync(HubRun run, LibraryPage page, string label) =>
+        run.Click(await Poll.Until(() => run.Hub.Invoke(() => Items(page).FirstOrDefault(b => b.Text == label))));
 
-    private static async Task<Page> PageAsync(HubRun run, Func<Page?, bool> shown)
-    {
-        await Until(() => shown(run.Hub.Invoke(() => run.Hub.CurrentPage)));
-        return run.Hub.Invoke(() => run.Hub.CurrentPage!);
-    }
-
-    private static Task BackAsync(HubRun run) => run.Hub.RunAsync(() => Shell.Current.GoToAsync(".."));
+    private static Task<Page> PageAsync(HubRun run, Func<Page, bool> shown) =>
+        Poll.Until(() => run.Hub.Invoke(() => run.Hub.CurrentPage is { } page && shown(page) ? page : null));
 
     [Fact]
     public async Task Browse_lists_each_game_once_at_its_newest_version_and_keys_and_a_controller_move_the_selection()
@@ -107,7 +81,7 @@ public class LibraryTests(MarketplaceFixture server)
         try
         {
             pad.SetReading(new GamepadReading { Buttons = GamepadButtons.DPadLeft });
-            await Until(() => run.Hub.Invoke(() => vm.SelectedTile?.Game.Id) == "a.game");
+            await run.UntilAsync(() => vm.SelectedTile?.Game.Id == "a.game");
             pad.SetReading(default);
         }
         finally { pad.Disconnect(); }
@@ -127,8 +101,8 @@ public class LibraryTests(MarketplaceFixture server)
             foreach (var key in new[] { VirtualKey.Up, VirtualKey.Left, VirtualKey.Left, VirtualKey.Left }.Concat(Enumerable.Repeat(VirtualKey.Right, i)))
                 run.Hub.PressKey(key);
             run.Hub.PressKey(VirtualKey.Enter);
-            await PageAsync(run, p => p?.GetType() == pages[i]);
-            await BackAsync(run);
+            await PageAsync(run, p => p.GetType() == pages[i]);
+            await run.GoToAsync("..");
         }
     }
 
@@ -143,7 +117,7 @@ public class LibraryTests(MarketplaceFixture server)
         run.Hub.PressKey(VirtualKey.Enter);
         Assert.DoesNotContain("Play", run.Hub.Invoke(() => Items(page).Select(b => b.Text)));
         await ChooseAsync(run, page, "Details");
-        await Until(() => MenuText(run, page).Contains("no entry file"));
+        await run.UntilAsync(() => MenuText(run, page).Contains("no entry file"));
         run.Hub.PressKey(VirtualKey.Escape);
 
         // A tap selects a tile; a second tap on the selected one plays it.
@@ -159,14 +133,14 @@ public class LibraryTests(MarketplaceFixture server)
     {
         using var run = HubRun.Start(server, HubRun.Profile());
         var (page, vm) = await LibraryAsync(run, Package("dev.test.pong", "0.9.0"));
-        await Until(() => run.Hub.Invoke(() => vm.SelectedTile?.HasUpdate == true));
+        await run.UntilAsync(() => vm.SelectedTile?.HasUpdate == true);
         Assert.Equal("Update to v1.0.0", run.Hub.Invoke(() => vm.SelectedTile!.UpdateLabel));
 
         await run.Hub.RunAsync(() => vm.UpdateSelectedCommand.ExecuteAsync(null));
         await PageAsync(run, p => p is SignInPage);
-        await BackAsync(run);
+        await run.GoToAsync("..");
 
-        await SignInAsync(run);
+        await run.SignInAsync();
         await run.PageAsync<LibraryPage>();
         await run.Hub.RunAsync(() => vm.UpdateSelectedCommand.ExecuteAsync(null));
         Assert.Equal(("1.0.0", false), run.Hub.Invoke(() => (vm.Tiles.Single().Game.Version, vm.Tiles.Single().HasUpdate)));
@@ -182,19 +156,19 @@ public class LibraryTests(MarketplaceFixture server)
 
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Details");
-        await Until(() => MenuText(run, page).Contains("Package id: a.game"));
+        await run.UntilAsync(() => MenuText(run, page).Contains("Package id: a.game"));
         run.Hub.PressKey(VirtualKey.Escape);
 
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Delete saved data");
         await ChooseAsync(run, page, "Delete saved data");
-        await Until(() => saves.All(s => !Directory.Exists(s)));
+        await Poll.Until(() => saves.All(s => !Directory.Exists(s)));
         Assert.True(run.Service<GameStorageResets>().IsPending("a.game"));
 
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Uninstall");
         await ChooseAsync(run, page, "Uninstall");
-        await Until(() => run.Hub.Invoke(() => vm.IsEmpty));
+        await run.UntilAsync(() => vm.IsEmpty);
         Assert.Empty(run.Service<GamePackageInstaller>().GetInstalledVersions("a.game"));
     }
 
@@ -206,7 +180,7 @@ public class LibraryTests(MarketplaceFixture server)
         DevGame(folder.Path, "dev.me.ok", "dev.me.ok", "1.0.0");
         DevGame(folder.Path, "wrong.name", "dev.me.named", "1.0.0");
         DevGame(folder.Path, "a.game", "a.game", "2.0.0");
-        await SignInAsync(run, server.Developer);
+        await run.SignInAsync(server.Developer);
         var developer = run.Service<DeveloperMode>();
         developer.IsEnabled = true;
         developer.Folder = folder.Path;
@@ -223,12 +197,12 @@ public class LibraryTests(MarketplaceFixture server)
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Uninstall Store version");
         await ChooseAsync(run, page, "Uninstall");
-        await Until(() => run.Hub.Invoke(() => vm.Tiles.Count == 0 && vm.DevTiles.Single(t => t.Game.Id == "a.game").CanLaunch));
+        await run.UntilAsync(() => vm.Tiles.Count == 0 && vm.DevTiles.Single(t => t.Game.Id == "a.game").CanLaunch);
 
         DevGame(folder.Path, "dev.me.new", "dev.me.new", "1.0.0");
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Reload folder");
-        await Until(() => run.Hub.Invoke(() => vm.DevTiles.Count) == 4);
+        await run.UntilAsync(() => vm.DevTiles.Count == 4);
 
         run.Hub.PressKey(VirtualKey.Enter);
         Assert.Equal("a.game", (await PageAsync(run, p => p is GamePage)).Title);
@@ -241,7 +215,7 @@ public class LibraryTests(MarketplaceFixture server)
         using var folder = new TempDir();
         DevGame(folder.Path, "dev.me.bad", "dev.me.bad", "1.0.0", icon: false);
         DevGame(folder.Path, "dev.me.good", "dev.me.good", "1.0.0");
-        await SignInAsync(run, server.Developer);
+        await run.SignInAsync(server.Developer);
         var developer = run.Service<DeveloperMode>();
         developer.IsEnabled = true;
         developer.Folder = folder.Path;
@@ -250,7 +224,7 @@ public class LibraryTests(MarketplaceFixture server)
         run.Hub.PressKey(VirtualKey.Y);
         await ChooseAsync(run, page, "Publish to marketplace");
         await ChooseAsync(run, page, "Upload as draft");
-        await Until(() => MenuText(run, page).Contains("not published"));
+        await run.UntilAsync(() => MenuText(run, page).Contains("not published"));
         Assert.Contains("• 'icon' is required", MenuText(run, page));
         run.Hub.PressKey(VirtualKey.Escape);
 
@@ -259,7 +233,7 @@ public class LibraryTests(MarketplaceFixture server)
         await ChooseAsync(run, page, "Publish to marketplace");
         await ChooseAsync(run, page, "Upload as draft");
         await ChooseAsync(run, page, "Open developer portal");
-        await Until(() => run.Log.Contains($"launcher: open {server.Url}/developer/games/dev.me.good"));
+        await Poll.Until(() => run.Log.Contains($"launcher: open {server.Url}/developer/games/dev.me.good"));
     }
 
     [Fact]
@@ -267,13 +241,13 @@ public class LibraryTests(MarketplaceFixture server)
     {
         using var run = HubRun.Start(server, HubRun.Profile());
         var (_, vm) = await LibraryAsync(run);
-        await SignInAsync(run);
+        await run.SignInAsync();
 
         // The device is made known now rather than on the agent's next beat, which then brings the command.
         var device = run.Service<IDeviceDescriptor>();
         await run.Hub.RunAsync(() => run.Service<MarketplaceClient>().HeartbeatAsync(
             new(device.Id, device.Name, device.Platform, null, null, null, device.AppVersion, 0, [], null)));
         server.State.QueueCommand(device.Id, DeviceCommandKinds.Install, "dev.test.pong");
-        await Until(() => run.Hub.Invoke(() => vm.Tiles.Any(t => t.Game.Id == "dev.test.pong")));
+        await run.UntilAsync(() => vm.Tiles.Any(t => t.Game.Id == "dev.test.pong"), TimeSpan.FromSeconds(30));   // the agent beats every 15 s
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Alratra.Hub.Core.Play;
 using Alratra.Hub.Core.Profiles;
 using Alratra.Hub.Core.Services;
@@ -6,7 +5,6 @@ using Alratra.Hub.Core.Store;
 using Alratra.Hub.Services;
 using Alratra.Hub.ViewModels;
 using Alratra.Hub.Views;
-using Microsoft.Maui.Storage;
 using Windows.Gaming.Input;
 using Windows.Media.Playback;
 using Windows.System;
@@ -17,45 +15,15 @@ namespace Alratra.Hub.Tests;
 [Collection(HubCollection.Name)]
 public class SettingsTests(MarketplaceFixture server)
 {
-    private static async Task Until(HubRun run, Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + HubRun.Timeout;
-        while (!run.Hub.Invoke(condition))
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(20);
-        }
-    }
-
-    /// <summary>Opens a route from the library and waits for its page.</summary>
-    private static async Task<TPage> OpenAsync<TPage>(HubRun run, string route) where TPage : Page
-    {
-        await run.PageAsync<LibraryPage>();
-        await run.Hub.RunAsync(() => Shell.Current.GoToAsync(route));
-        return await run.PageAsync<TPage>();
-    }
-
     private static async Task<(SettingsPage Page, SettingsViewModel Vm)> SettingsAsync(HubRun run)
     {
-        var page = await OpenAsync<SettingsPage>(run, "settings");
+        var page = await run.OpenAsync<SettingsPage>("settings");
         var vm = (SettingsViewModel)page.BindingContext;
-        await Until(run, () => vm.UpdateStatus is not null);   // the page's refresh has run
+        await run.UntilAsync(() => vm.UpdateStatus is not null);   // the page's refresh has run
         return (page, vm);
     }
 
-    private static void Click(HubRun run, Page page, string button) =>
-        run.Hub.Invoke(() => ((IButtonController)page.FindByName<Button>(button)).SendClicked());
-
-    /// <summary>An installed game folder as the installer leaves it; folder names the id unless told.</summary>
-    private static void Install(HubRun run, string id, string? folder = null) =>
-        WriteManifest(Path.Combine(run.DataDir, "appdata", "games", folder ?? id, "1.0.0"), id);
-
-    private static void WriteManifest(string dir, string id)
-    {
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "manifest.json"),
-            JsonSerializer.Serialize(new { id, name = "Game " + id, version = "1.0.0", entry = "index.html", icon = "icon.png" }));
-    }
+    private static void Click(HubRun run, Page page, string button) => run.Click(page.FindByName<Button>(button));
 
     private static Task<IReadOnlyList<Core.Models.InstalledGame>> GamesAsync(HubRun run) =>
         run.Service<IGameLibrary>().GetInstalledGamesAsync();
@@ -105,11 +73,9 @@ public class SettingsTests(MarketplaceFixture server)
     public async Task Developer_mode_shows_for_a_developer_and_its_folder_brings_the_development_row()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var client = run.Service<MarketplaceClient>();
-        try { await run.Hub.RunAsync(() => client.SignUpAsync(server.Developer, server.Developer + "@test.local", "secret1", "box")); }
-        catch (MarketplaceException) { await run.Hub.RunAsync(() => client.SignInAsync(server.Developer, "secret1", "box")); }
+        await run.SignInAsync(server.Developer);
         using var folder = new TempDir();
-        WriteManifest(folder["dev.test.racer/1.0.0"], "dev.test.racer");
+        HubRun.WriteGame(folder["dev.test.racer/1.0.0"], "dev.test.racer");
         var (page, vm) = await SettingsAsync(run);
         Assert.True(vm.IsDeveloperAvailable);
 
@@ -121,13 +87,13 @@ public class SettingsTests(MarketplaceFixture server)
         try
         {
             Click(run, page, "DeveloperFolderButton");
-            await Until(run, () => vm.DeveloperFolderLabel == folder.Path);
+            await run.UntilAsync(() => vm.DeveloperFolderLabel == folder.Path);
         }
         finally { Environment.SetEnvironmentVariable("ALRATRA_PICK_FOLDER", null); }
 
         run.Hub.PressKey(VirtualKey.Escape);
         var library = (LibraryViewModel)(await run.PageAsync<LibraryPage>()).BindingContext;
-        await Until(run, () => library.DevTiles.Count == 1);
+        await run.UntilAsync(() => library.DevTiles.Count == 1);
     }
 
     [Fact]
@@ -138,7 +104,7 @@ public class SettingsTests(MarketplaceFixture server)
         var (page, vm) = await SettingsAsync(run);
 
         Click(run, page, "CheckUpdatesButton");
-        await Until(run, () => !vm.IsBusy);
+        await run.UntilAsync(() => !vm.IsBusy);
 
         Assert.Equal("This is a development build. Only an installed Hub can update itself.", vm.UpdateStatus);
 
@@ -150,9 +116,9 @@ public class SettingsTests(MarketplaceFixture server)
     public async Task Delete_all_games_after_confirmation_removes_them_and_lists_failures_and_cancel_keeps_them()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        Install(run, "dev.test.one");
-        Install(run, "dev.test.two");
-        Install(run, "dev.test.stray", folder: "elsewhere");   // the id names no folder: cannot be uninstalled
+        run.InstallGame("dev.test.one");
+        run.InstallGame("dev.test.two");
+        run.InstallGame("dev.test.stray", folder: "elsewhere");   // the id names no folder: cannot be uninstalled
         var (page, vm) = await SettingsAsync(run);
         Assert.Equal("3 games installed", vm.GamesLabel);
 
@@ -163,7 +129,7 @@ public class SettingsTests(MarketplaceFixture server)
         Click(run, page, "DeleteGamesButton");
         run.Hub.PressKey(VirtualKey.Up);
         run.Hub.PressKey(VirtualKey.Enter);
-        await Until(run, () => !vm.IsBusy && vm.ErrorMessage is not null);
+        await run.UntilAsync(() => !vm.IsBusy && vm.ErrorMessage is not null);
 
         Assert.Equal(["dev.test.stray"], (await GamesAsync(run)).Select(g => g.Id));
         Assert.Equal("1 game installed", vm.GamesLabel);
@@ -174,11 +140,10 @@ public class SettingsTests(MarketplaceFixture server)
     public async Task Delete_everything_after_confirmation_clears_the_device_and_returns_to_profile_setup()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        Install(run, "dev.test.one");
+        run.InstallGame("dev.test.one");
         var profiles = run.Service<ProfileStore>();
         Directory.CreateDirectory(Path.Combine(profiles.CurrentFolder!, "dev.test.one"));   // its saved data
-        var name = "u" + Guid.NewGuid().ToString("N")[..10];
-        await run.Hub.RunAsync(() => run.Service<MarketplaceClient>().SignUpAsync(name, name + "@test.local", "secret1", "box"));
+        await run.SignInAsync();
         var sessions = run.Service<PlaySessionStore>();
         await sessions.InsertAsync(new PlaySessionRow { Id = "s1", DeviceId = "d", PackageId = "dev.test.one", Name = "One", Version = "1.0.0" });
         run.Service<DeveloperMode>().IsEnabled = true;
@@ -218,16 +183,16 @@ public class SettingsTests(MarketplaceFixture server)
     public async Task Input_test_lists_devices_logs_and_draws_input_and_closes_by_button_and_gesture()
     {
         using var run = HubRun.Start(server, HubRun.Profile());
-        var page = await OpenAsync<InputTestPage>(run, "inputtest");
+        var page = await run.OpenAsync<InputTestPage>("inputtest");
         var vm = (InputTestViewModel)page.BindingContext;
         var pad = Gamepad.Connect("Test Pad");
         try
         {
-            await Until(run, () => vm.Devices.Any(d => d.Name == "Test Pad"));
+            await run.UntilAsync(() => vm.Devices.Any(d => d.Name == "Test Pad"));
             Assert.Equal(["P1 Test Pad", "KB Keyboard"], vm.Devices.Select(d => d.Badge + " " + d.Name));
             Assert.Same(vm.Gamepad, page.FindByName<GraphicsView>("GamepadView").Drawable);
             pad.SetReading(new GamepadReading { Buttons = GamepadButtons.A, LeftThumbstickX = 1 });
-            await Until(run, () => vm.Log.Any(e => e.Text == "A pressed"));
+            await run.UntilAsync(() => vm.Log.Any(e => e.Text == "A pressed"));
             Assert.True(vm.Gamepad.State!.IsPressed(Core.Input.GamepadButton.A));
             Assert.StartsWith("L   1.00", vm.StickReadout);
 
@@ -238,10 +203,10 @@ public class SettingsTests(MarketplaceFixture server)
             Assert.Equal("None", vm.HeldKeys);
             Assert.Equal(["KB KeyX up", "KB KeyX down", "P1 A pressed"], vm.Log.Take(3).Select(e => e.Source + " " + e.Text));
 
-            run.Hub.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Close")).SendClicked());
+            run.Click(run.Hub.Invoke(() => page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Close")));
             await run.PageAsync<LibraryPage>();
 
-            await OpenAsync<InputTestPage>(run, "inputtest");
+            await run.OpenAsync<InputTestPage>("inputtest");
             pad.SetReading(new GamepadReading { Buttons = GamepadButtons.Menu | GamepadButtons.View });
             await run.PageAsync<LibraryPage>();   // the exit gesture, held a second
         }

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Alratra.Hub.Controls;
 using Alratra.Hub.Core.Store;
@@ -7,7 +6,6 @@ using Alratra.Hub.ViewModels;
 using Alratra.Hub.Views;
 using Alratra.Marketplace;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Windows.Devices.Input;
 using Windows.Gaming.Input;
 using Windows.System;
@@ -52,22 +50,10 @@ public class StoreTests(MarketplaceFixture server)
 
     private static async Task<(StorePage Page, StoreViewModel Vm)> OpenStore(HubRun run)
     {
-        await run.PageAsync<LibraryPage>();
-        await run.Hub.RunAsync(() => Shell.Current.GoToAsync(StorePage.Route));
-        var page = await run.PageAsync<StorePage>();
+        var page = await run.OpenAsync<StorePage>(StorePage.Route);
         var vm = run.Hub.Invoke(() => (StoreViewModel)page.BindingContext);
-        await Until(run, () => !vm.IsLoading && (vm.Rows.Count > 0 || vm.HasError));
+        await run.UntilAsync(() => !vm.IsLoading && (vm.Rows.Count > 0 || vm.HasError));
         return (page, vm);
-    }
-
-    private static async Task Until(HubRun run, Func<bool> done, double seconds = 10, [CallerArgumentExpression(nameof(done))] string what = "")
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!run.Hub.Invoke(done))
-        {
-            if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for " + what);
-            await Task.Delay(25);
-        }
     }
 
     private static string[] Shown(StoreViewModel vm) => [.. vm.Rows.SelectMany(r => r.Items).Select(t => t.Game.Name)];
@@ -83,11 +69,11 @@ public class StoreTests(MarketplaceFixture server)
     // A card on the shelves: the first click selects it, the second opens it (a desktop).
     private static async Task OpenDetail(HubRun run, StorePage page, StoreViewModel vm, string name)
     {
-        View Card() => Named<VerticalStackLayout>(page, "RowsHost").GetVisualTreeDescendants().OfType<View>()
-            .First(v => v.GestureRecognizers.Count > 0 && v.BindingContext is StoreTile tile && tile.Game.Name == name);
+        View Card() => run.Find<View>(Named<VerticalStackLayout>(page, "RowsHost"),
+            v => v.GestureRecognizers.Count > 0 && v.BindingContext is StoreTile tile && tile.Game.Name == name);
         run.Hub.Invoke(() => Tap(Card()));
         run.Hub.Invoke(() => { if (vm.Detail is null) Tap(Card()); });
-        await Until(run, () => vm.Detail is { IsLoading: false });
+        await run.UntilAsync(() => vm.Detail is { IsLoading: false });
     }
 
     private static void Search(HubRun run, StorePage page, string text) => run.Hub.Invoke(() =>
@@ -97,22 +83,6 @@ public class StoreTests(MarketplaceFixture server)
         entry.Text = text;
         entry.SendCompleted();
     });
-
-    private static async Task Press(HubRun run, Gamepad pad, GamepadButtons button)
-    {
-        foreach (var reading in new[] { button, GamepadButtons.None })
-        {
-            var frame = run.Hub.Frames;
-            pad.SetReading(new GamepadReading { Buttons = reading });
-            while (run.Hub.Frames < frame + 3) await Task.Delay(10);
-        }
-    }
-
-    private static Task SignUp(HubRun run)
-    {
-        var name = "u" + Guid.NewGuid().ToString("N")[..10];
-        return run.Hub.RunAsync(() => run.Service<MarketplaceClient>().SignUpAsync(name, name + "@test.local", "secret1", "hub"));
-    }
 
     [Fact]
     public async Task Discover_rotates_its_spotlight_over_the_shelves_and_tabs_switch_by_key_controller_and_tap()
@@ -130,20 +100,20 @@ public class StoreTests(MarketplaceFixture server)
             Assert.Contains(vm.Rows, r => r.Title == "Most popular");
             return vm.CurrentSpotlight;
         });
-        await Until(run, () => vm.CurrentSpotlight != first, seconds: 15);
+        await run.UntilAsync(() => vm.CurrentSpotlight != first);
 
         // Browse (a key) lists the whole catalogue.
         var all = server.State.ListGames(server.Url, null, null, "name", 1, 100).Items.Select(g => g.Name).Order().ToArray();
         run.Hub.PressKey(VirtualKey.PageDown);
-        await Until(run, () => vm.Tab == StoreTab.Browse && Shown(vm).Order().SequenceEqual(all));
+        await run.UntilAsync(() => vm.Tab == StoreTab.Browse && Shown(vm).Order().SequenceEqual(all));
 
         // Installed (the controller's right shoulder) has nothing yet; a tap goes back to Discover.
         var pad = run.Hub.Invoke(() => Gamepad.Connect());
-        try { await Press(run, pad, GamepadButtons.RightShoulder); }
+        try { await run.PressAsync(pad, GamepadButtons.RightShoulder); }
         finally { run.Hub.Invoke(pad.Disconnect); }
-        await Until(run, () => vm.Tab == StoreTab.Installed && vm.IsTabEmpty && vm.EmptyTitle == "Nothing installed yet");
+        await run.UntilAsync(() => vm.Tab == StoreTab.Installed && vm.IsTabEmpty && vm.EmptyTitle == "Nothing installed yet");
         run.Hub.Invoke(() => Tap(Named<Border>(page, "DiscoverTab")));
-        await Until(run, () => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
     }
 
     [Fact]
@@ -161,7 +131,7 @@ public class StoreTests(MarketplaceFixture server)
 
         async Task<StoreViewModel> Revisit()
         {
-            await run.Hub.RunAsync(() => Shell.Current.GoToAsync(".."));
+            await run.GoToAsync("..");
             return (await OpenStore(run)).Vm;
         }
 
@@ -183,14 +153,14 @@ public class StoreTests(MarketplaceFixture server)
         using var run = HubRun.Start(server, HubRun.Profile());
         var (page, vm) = await OpenStore(run);
         run.Hub.Invoke(() => Tap(Named<Border>(page, "BrowseTab")));
-        await Until(run, () => vm.Tab == StoreTab.Browse && vm.Rows.Count > 0);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Browse && vm.Rows.Count > 0);
         View Chip(Func<FilterChip, bool> which) =>
             Named<HorizontalStackLayout>(page, "FilterPills").Children.OfType<View>().First(c => which((FilterChip)c.BindingContext));
 
         run.Hub.Invoke(() => Tap(Chip(c => c.Category == "board")));
-        await Until(run, () => vm.BrowseTitle == "Board" && Shown(vm).Order().SequenceEqual(["Chess", "Go Board"]));
+        await run.UntilAsync(() => vm.BrowseTitle == "Board" && Shown(vm).Order().SequenceEqual(["Chess", "Go Board"]));
         run.Hub.Invoke(() => Tap(Chip(c => c.Category is null && !c.IsSort)));
-        await Until(run, () => vm.BrowseTitle == "All games" && Shown(vm).Length > 2);
+        await run.UntilAsync(() => vm.BrowseTitle == "All games" && Shown(vm).Length > 2);
 
         var sorted = new Dictionary<StoreSort, Func<StoreGameViewModel, StoreGameViewModel, bool>>
         {
@@ -223,23 +193,23 @@ public class StoreTests(MarketplaceFixture server)
         var pad = run.Hub.Invoke(() => Gamepad.Connect());
         try
         {
-            await Press(run, pad, GamepadButtons.X);
-            await Until(run, () => Named<OnScreenKeyboard>(page, "KeyboardOverlay").IsOpen);
-            await Press(run, pad, GamepadButtons.A);
-            await Press(run, pad, GamepadButtons.Menu);
+            await run.PressAsync(pad, GamepadButtons.X);
+            await run.UntilAsync(() => Named<OnScreenKeyboard>(page, "KeyboardOverlay").IsOpen);
+            await run.PressAsync(pad, GamepadButtons.A);
+            await run.PressAsync(pad, GamepadButtons.Menu);
         }
         finally
         {
             KeyboardCapabilities.Present = true;
             run.Hub.Invoke(pad.Disconnect);
         }
-        await Until(run, () => vm.Tab == StoreTab.Browse && !vm.IsLoading && vm.BrowseTitle == "Results for “Q”"
+        await run.UntilAsync(() => vm.Tab == StoreTab.Browse && !vm.IsLoading && vm.BrowseTitle == "Results for “Q”"
             && Shown(vm).Contains("Quoll Quest") && !Shown(vm).Contains("Chess"));
 
         run.Hub.Invoke(() => Tap(Named<Border>(page, "DiscoverTab")));
-        await Until(run, () => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
         Search(run, page, "chess");
-        await Until(run, () => vm.Tab == StoreTab.Browse && !vm.IsLoading && Shown(vm).SequenceEqual(["Chess"]));
+        await run.UntilAsync(() => vm.Tab == StoreTab.Browse && !vm.IsLoading && Shown(vm).SequenceEqual(["Chess"]));
     }
 
     [Fact]
@@ -251,16 +221,16 @@ public class StoreTests(MarketplaceFixture server)
         var whole = $"{server.State.ListGames(server.Url, null, null, "name", 1, 100).Total} titles";
 
         Search(run, page, "chess");
-        await Until(run, () => !vm.IsLoading && vm.BrowseCaption == "1 title");
-        run.Hub.Invoke(() => Tap(Named<Border>(page, "SearchButton").GetVisualTreeDescendants().OfType<Label>().First(l => l.GestureRecognizers.Count > 0)));
-        await Until(run, () => !vm.IsLoading && vm.SearchText == null && vm.BrowseTitle == "All games" && vm.BrowseCaption == whole);
+        await run.UntilAsync(() => !vm.IsLoading && vm.BrowseCaption == "1 title");
+        run.Hub.Invoke(() => Tap(run.Find<Label>(Named<Border>(page, "SearchButton"), l => l.GestureRecognizers.Count > 0)));
+        await run.UntilAsync(() => !vm.IsLoading && vm.SearchText == null && vm.BrowseTitle == "All games" && vm.BrowseCaption == whole);
 
         Search(run, page, "chess");
-        await Until(run, () => !vm.IsLoading && vm.BrowseCaption == "1 title");
+        await run.UntilAsync(() => !vm.IsLoading && vm.BrowseCaption == "1 title");
         run.Hub.Invoke(() => Tap(Named<Border>(page, "DiscoverTab")));
-        await Until(run, () => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Discover && vm.Rows.Count > 0);
         Search(run, page, "");
-        await Until(run, () => vm.Tab == StoreTab.Browse && !vm.IsLoading && vm.BrowseTitle == "All games" && vm.BrowseCaption == whole);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Browse && !vm.IsLoading && vm.BrowseTitle == "All games" && vm.BrowseCaption == whole);
     }
 
     [Fact]
@@ -295,7 +265,7 @@ public class StoreTests(MarketplaceFixture server)
         run.Hub.Invoke(() => Assert.Same(detail.Media[2], detail.CurrentMedia));
 
         run.Hub.PressKey(VirtualKey.Escape);
-        await Until(run, () => vm.Detail == null && !Named<Grid>(page, "DetailView").IsVisible);
+        await run.UntilAsync(() => vm.Detail == null && !Named<Grid>(page, "DetailView").IsVisible);
     }
 
     [Fact]
@@ -310,8 +280,8 @@ public class StoreTests(MarketplaceFixture server)
         run.Hub.PressKey(VirtualKey.Enter);
         await run.PageAsync<SignInPage>();
         Assert.False(run.Hub.Invoke(() => game.IsOnDevice || game.IsInstalling));
-        await SignUp(run);
-        await run.Hub.RunAsync(() => Shell.Current.GoToAsync(".."));
+        await run.SignInAsync();
+        await run.GoToAsync("..");
         await run.PageAsync<StorePage>();
 
         var steps = new List<string>();
@@ -320,7 +290,7 @@ public class StoreTests(MarketplaceFixture server)
             if (e.PropertyName == nameof(game.ProgressText) && game.ProgressText is { } text) steps.Add(text);
         });
         run.Hub.PressKey(VirtualKey.Enter);
-        await Until(run, () => game.CanPlay && steps.Contains("Installing…"));
+        await run.UntilAsync(() => game.CanPlay && steps.Contains("Installing…"));
         Assert.Equal("Play", run.Hub.Invoke(() => Named<Button>(page, "DetailPrimary").Text));
 
         run.Hub.PressKey(VirtualKey.Enter);
@@ -332,14 +302,14 @@ public class StoreTests(MarketplaceFixture server)
     {
         using var run = HubRun.Start(server, HubRun.Profile());
         await run.PageAsync<LibraryPage>();
-        await SignUp(run);
+        await run.SignInAsync();
         Publish(server.State, "dev.store.updater", "Updater", "1.0.0", ["puzzle"]);
         await run.Hub.RunAsync(() => run.Service<StoreInstaller>().InstallLatestAsync("dev.store.updater"));
         Publish(server.State, "dev.store.updater", "Updater", "1.1.0", ["puzzle"]);
 
         var (page, vm) = await OpenStore(run);
         run.Hub.Invoke(() => Tap(Named<Border>(page, "InstalledTab")));
-        await Until(run, () => vm.Tab == StoreTab.Installed && vm.Rows.Count > 0);
+        await run.UntilAsync(() => vm.Tab == StoreTab.Installed && vm.Rows.Count > 0);
         run.Hub.Invoke(() =>
         {
             Assert.Equal("Updates available", vm.Rows[0].Title);
@@ -349,6 +319,6 @@ public class StoreTests(MarketplaceFixture server)
 
         await OpenDetail(run, page, vm, "Updater");
         run.Hub.PressKey(VirtualKey.Enter);
-        await Until(run, () => vm.Detail!.Game is { InstalledVersion: "1.1.0", CanPlay: true } && vm.UpdateCount == 0);
+        await run.UntilAsync(() => vm.Detail!.Game is { InstalledVersion: "1.1.0", CanPlay: true } && vm.UpdateCount == 0);
     }
 }
