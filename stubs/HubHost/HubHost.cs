@@ -5,7 +5,6 @@
 // page-change logging. Program.cs runs it; the tests use it for app-level tests.
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
@@ -30,7 +29,7 @@ public static class HubHost
     /// <summary>
     /// Starts the Hub: installs Essentials over <paramref name="dataDir"/>, starts the main loop,
     /// builds the app and creates its window there, and starts the frames. Log lines (page changes,
-    /// launcher calls, the app's ILogger output) go to <paramref name="log"/> (standard output by default).
+    /// launcher calls) go to <paramref name="log"/> (standard output by default).
     /// Essentials and the MAUI application are process-wide: one running hub at a time.
     /// </summary>
     public static RunningHub Start(string dataDir, TextWriter? log = null)
@@ -68,9 +67,6 @@ public static class HubHost
         IPlatformApplication.Current = platformApplication;
 
         var mauiApp = Alratra.Hub.MauiProgram.CreateMauiApp();
-        // The app's ILogger output, written to the log. While the app configures no logging, MAUI's
-        // builder gives a null logger factory and nothing is written.
-        mauiApp.Services.GetService<ILoggerFactory>()?.AddProvider(new HostLoggerProvider(log));
 
         var ticker = new FrameTicker();
         var animations = new AnimationManager(ticker);
@@ -306,29 +302,5 @@ public sealed class RunningHub : IDisposable
             if (view.Handler is null && context.Handlers.GetHandlerType(view.GetType()) is { } type
                 && type.Assembly == typeof(Alratra.Hub.MauiProgram).Assembly)
                 view.ToHandler(context);
-    }
-}
-
-/// <summary>Writes the app's ILogger output to the host's log.</summary>
-internal sealed class HostLoggerProvider(TextWriter log) : ILoggerProvider
-{
-    public ILogger CreateLogger(string categoryName) => new HostLogger(log, categoryName[(categoryName.LastIndexOf('.') + 1)..]);
-
-    public void Dispose()
-    {
-    }
-
-    private sealed class HostLogger(TextWriter log, string category) : ILogger
-    {
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-        public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            if (!IsEnabled(logLevel)) return;
-            log.WriteLine($"{logLevel.ToString().ToLowerInvariant()}: {category}: {formatter(state, exception)}");
-            if (exception is not null) log.WriteLine($"    {exception.GetType().Name}: {exception.Message}");
-        }
     }
 }
