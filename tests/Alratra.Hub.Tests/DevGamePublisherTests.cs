@@ -12,13 +12,6 @@ public class DevGamePublisherTests(MarketplaceFixture server) : IClassFixture<Ma
 
     public void Dispose() => _temp.Dispose();
 
-    private async Task<MarketplaceClient> SignUpAsync(string name)
-    {
-        var client = new MarketplaceClient(server.Http, new StoreSession(new MemoryTokenStore(), server.Url), NullLogger<MarketplaceClient>.Instance);
-        await client.SignUpAsync(name, name + "@test.local", "secret1", "test box");
-        return client;
-    }
-
     /// <summary>A development folder holding a game whose manifest carries the given categories.</summary>
     private InstalledGame DevelopmentGame(string id, params string[] categories)
     {
@@ -41,13 +34,12 @@ public class DevGamePublisherTests(MarketplaceFixture server) : IClassFixture<Ma
     [Fact]
     public async Task A_development_folder_is_published_and_listed_and_a_broken_manifest_is_refused()
     {
-        var publisher = Publisher(await SignUpAsync(server.Developer));
+        var publisher = Publisher(await server.SignedInClientAsync(server.Developer));
 
         var result = await publisher.PublishAsync(DevelopmentGame("dev.test.racer", "racing"), submitForReview: true);
 
         Assert.Equal(("dev.test.racer", "1.0.0"), (result.PackageId, result.Version));
-        var listed = await new MarketplaceClient(server.Http, new StoreSession(new MemoryTokenStore(), server.Url),
-            NullLogger<MarketplaceClient>.Instance).GetGamesAsync(query: "Dev game");
+        var listed = await server.Client().GetGamesAsync(query: "Dev game");
         Assert.Contains(listed.Items, g => g.PackageId == "dev.test.racer");
         Assert.Empty(Directory.EnumerateFiles(_temp["cache"], "*.zip", SearchOption.AllDirectories));
 
@@ -60,7 +52,7 @@ public class DevGamePublisherTests(MarketplaceFixture server) : IClassFixture<Ma
     [Fact]
     public async Task A_non_developer_account_is_refused()
     {
-        var publisher = Publisher(await SignUpAsync("u" + Guid.NewGuid().ToString("N")[..12]));
+        var publisher = Publisher(await server.SignedInClientAsync());
 
         var refused = await Assert.ThrowsAsync<MarketplaceException>(
             () => publisher.PublishAsync(DevelopmentGame("dev.test.other", "racing"), submitForReview: true));

@@ -27,9 +27,7 @@ public class DeviceAgentTests(MarketplaceFixture server) : IClassFixture<Marketp
 
     private async Task<DeviceAgent> StartAgentAsync(PlaySessionStore sessions)
     {
-        var client = new MarketplaceClient(server.Http, new StoreSession(new MemoryTokenStore(), server.Url), NullLogger<MarketplaceClient>.Instance);
-        var name = "u" + Guid.NewGuid().ToString("N")[..12];
-        await client.SignUpAsync(name, name + "@test.local", "secret1", "test box");
+        var client = await server.SignedInClientAsync();
         var installer = new GamePackageInstaller(_temp["games"]);
         var agent = new DeviceAgent(client, new FileSystemGameLibrary(_temp["games"]),
             new StoreInstaller(client, installer, _temp["cache"], NullLogger<StoreInstaller>.Instance), installer, _device,

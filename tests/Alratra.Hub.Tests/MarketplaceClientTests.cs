@@ -19,6 +19,21 @@ public sealed class MarketplaceFixture : IAsyncLifetime
     public string Url => _app.Urls.First();
     public string Developer { get; } = "dev" + Guid.NewGuid().ToString("N")[..8];
     public MarketplaceState State => _app.Services.GetRequiredService<MarketplaceState>();
+
+    /// <summary>A client of this server, signed out, keeping its session in the given store (or its own).</summary>
+    public MarketplaceClient Client(ITokenStore? store = null)
+        => new(Http, new StoreSession(store ?? new MemoryTokenStore(), Url), NullLogger<MarketplaceClient>.Instance);
+
+    public static string NewName() => "u" + Guid.NewGuid().ToString("N")[..12];
+
+    /// <summary>A client signed in as a new account named <paramref name="name"/> (a fresh name by default).</summary>
+    public async Task<MarketplaceClient> SignedInClientAsync(string? name = null, ITokenStore? store = null)
+    {
+        var client = Client(store);
+        name ??= NewName();
+        await client.SignUpAsync(name, name + "@test.local", "secret1", "test box");
+        return client;
+    }
     public HttpClient Http { get; } = new();
 
     public async Task InitializeAsync()
@@ -59,41 +74,28 @@ public class MarketplaceClientTests(MarketplaceFixture server) : IClassFixture<M
 
     public void Dispose() => _temp.Dispose();
 
-    private MarketplaceClient Client(ITokenStore? store = null)
-        => new(server.Http, new StoreSession(store ?? new MemoryTokenStore(), server.Url), NullLogger<MarketplaceClient>.Instance);
-
-    private static string NewName() => "u" + Guid.NewGuid().ToString("N")[..12];
-
-    private async Task<MarketplaceClient> SignedInClient(ITokenStore? store = null)
-    {
-        var client = Client(store);
-        var name = NewName();
-        await client.SignUpAsync(name, name + "@test.local", "secret1", "test box");
-        return client;
-    }
-
     [Fact]
     public async Task Sign_up_then_sign_in_by_email_and_refusals()
     {
-        var name = NewName();
-        var client = Client();
+        var name = MarketplaceFixture.NewName();
+        var client = server.Client();
         var user = await client.SignUpAsync(name, name + "@test.local", "secret1", "test box");
 
         Assert.Equal(name, user!.UserName);
         Assert.True(client.Session.IsSignedIn);
-        Assert.Equal(user.Id, (await Client().SignInAsync(name + "@test.local", "secret1", "other box"))!.Id);
+        Assert.Equal(user.Id, (await server.Client().SignInAsync(name + "@test.local", "secret1", "other box"))!.Id);
         Assert.False((await client.CheckUserNameAsync(name)).IsAvailable);
 
-        var wrong = await Assert.ThrowsAsync<MarketplaceException>(() => Client().SignInAsync(name, "wrong1", "box"));
+        var wrong = await Assert.ThrowsAsync<MarketplaceException>(() => server.Client().SignInAsync(name, "wrong1", "box"));
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.Status);
-        var taken = await Assert.ThrowsAsync<MarketplaceException>(() => Client().RegisterAsync(name, "x" + name + "@test.local", "secret1"));
+        var taken = await Assert.ThrowsAsync<MarketplaceException>(() => server.Client().RegisterAsync(name, "x" + name + "@test.local", "secret1"));
         Assert.Equal(HttpStatusCode.Conflict, taken.Status);
     }
 
     [Fact]
     public async Task An_expired_access_token_is_refreshed()
     {
-        var client = await SignedInClient();
+        var client = await server.SignedInClientAsync();
         var (access, refresh) = (client.Session.AccessToken, client.Session.RefreshToken);
         await Task.Delay(TimeSpan.FromSeconds(1.5));
 
@@ -106,8 +108,8 @@ public class MarketplaceClientTests(MarketplaceFixture server) : IClassFixture<M
     public async Task A_rejected_refresh_signs_out()
     {
         var store = new MemoryTokenStore();
-        var client = await SignedInClient(store);
-        var sameSession = Client(store);
+        var client = await server.SignedInClientAsync(store: store);
+        var sameSession = server.Client(store);
         await sameSession.Session.LoadAsync();
         await sameSession.SignOutAsync();   // revokes the shared refresh token on the marketplace
 
@@ -118,20 +120,20 @@ public class MarketplaceClientTests(MarketplaceFixture server) : IClassFixture<M
     [Fact]
     public async Task Catalogue_page_and_detail()
     {
-        var page = await Client().GetGamesAsync(query: "pong", sort: "name", pageSize: 10);
+        var page = await server.Client().GetGamesAsync(query: "pong", sort: "name", pageSize: 10);
         var pong = Assert.Single(page.Items);
         Assert.Equal(("dev.test.pong", "1.0.0", 1), (pong.PackageId, pong.Version, page.Total));
 
-        var detail = await Client().GetGameAsync("dev.test.pong");
+        var detail = await server.Client().GetGameAsync("dev.test.pong");
         Assert.Equal("Pong", detail!.Name);
         Assert.Equal("1.0.0", detail.Latest.Version);
-        Assert.Null(await Client().GetGameAsync("dev.test.missing"));
+        Assert.Null(await server.Client().GetGameAsync("dev.test.missing"));
     }
 
     [Fact]
     public async Task Installs_the_latest_version_after_checking_its_hash()
     {
-        var installer = new StoreInstaller(await SignedInClient(), new GamePackageInstaller(_temp["games"]), _temp["cache"],
+        var installer = new StoreInstaller(await server.SignedInClientAsync(), new GamePackageInstaller(_temp["games"]), _temp["cache"],
             NullLogger<StoreInstaller>.Instance);
 
         var game = await installer.InstallLatestAsync("dev.test.pong");
@@ -143,7 +145,7 @@ public class MarketplaceClientTests(MarketplaceFixture server) : IClassFixture<M
     [Fact]
     public async Task A_download_that_does_not_match_the_advertised_hash_is_refused()
     {
-        var client = await SignedInClient();
+        var client = await server.SignedInClientAsync();
         var detail = await client.GetGameAsync("dev.test.pong");
         var target = _temp["pong.zip"];
 
