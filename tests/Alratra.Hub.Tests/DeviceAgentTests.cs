@@ -60,18 +60,23 @@ public class DeviceAgentTests(MarketplaceFixture server) : IClassFixture<Marketp
     }
 
     [Fact]
-    public async Task A_launch_command_raises_LaunchRequested_and_an_unknown_package_fails()
+    public async Task A_launch_command_raises_LaunchRequested_for_an_installed_game_and_a_missing_package_fails()
     {
         var agent = await StartAgentAsync(new PlaySessionStore(_temp["sessions.db3"]));
         var launched = new TaskCompletionSource<string>();
         agent.LaunchRequested += (_, id) => launched.TrySetResult(id);
 
-        Assert.Equal("succeeded", (await RunAsync(DeviceCommandKinds.Launch, "dev.test.pong")).State);
-        Assert.Equal("dev.test.pong", await launched.Task);
+        foreach (var kind in new[] { DeviceCommandKinds.Install, DeviceCommandKinds.Launch })
+        {
+            var failed = await RunAsync(kind, "dev.test.missing");
+            Assert.Equal("failed", failed.State);
+            Assert.False(string.IsNullOrEmpty(failed.Error));
+        }
+        Assert.False(launched.Task.IsCompleted);
 
-        var failed = await RunAsync(DeviceCommandKinds.Install, "dev.test.missing");
-        Assert.Equal("failed", failed.State);
-        Assert.False(string.IsNullOrEmpty(failed.Error));
+        await RunAsync(DeviceCommandKinds.Install, "dev.test.pong");
+        Assert.Equal("succeeded", (await RunAsync(DeviceCommandKinds.Launch, "DEV.test.pong")).State);
+        Assert.Equal("DEV.test.pong", await launched.Task);
     }
 
     [Fact]

@@ -123,6 +123,10 @@ public sealed class DeviceAgent
                 LibraryChanged?.Invoke(this, EventArgs.Empty);
                 return null;
             case DeviceCommandKinds.Launch:
+                // Judged as RemoteControlHost judges it, so a title it would not open is reported failed.
+                var games = await _library.GetInstalledGamesAsync().ConfigureAwait(false);
+                if (!games.Any(g => string.Equals(g.Id, command.PackageId, StringComparison.OrdinalIgnoreCase) && g.CanLaunch))
+                    return $"'{command.PackageId}' is not installed or cannot launch.";
                 LaunchRequested?.Invoke(this, command.PackageId);
                 return null;
             case DeviceCommandKinds.Stop:
