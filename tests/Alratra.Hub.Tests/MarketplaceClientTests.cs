@@ -153,4 +153,30 @@ public class MarketplaceClientTests(MarketplaceFixture server) : IClassFixture<M
             () => client.DownloadPackageAsync(detail!.Latest.DownloadUrl, new string('0', 64), target));
         Assert.False(File.Exists(target));
     }
+
+    [Fact]
+    public async Task A_download_link_on_another_host_is_fetched_without_the_marketplace_token()
+    {
+        var mirror = new MirrorHandler { InnerHandler = new HttpClientHandler() };
+        var client = new MarketplaceClient(new HttpClient(mirror), (await server.SignedInClientAsync()).Session,
+            NullLogger<MarketplaceClient>.Instance);
+
+        await client.DownloadPackageAsync("http://mirror.test/pong.zip", null, _temp["mirror.zip"]);
+
+        Assert.Null(Assert.Single(mirror.Seen, seen => seen.Host == "mirror.test").Authorization);
+    }
+
+    /// <summary>Answers for mirror.test itself and passes every other request on, noting what each carried.</summary>
+    private sealed class MirrorHandler : DelegatingHandler
+    {
+        public List<(string Host, string? Authorization)> Seen { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Seen.Add((request.RequestUri!.Host, request.Headers.Authorization?.ToString()));
+            return request.RequestUri.Host == "mirror.test"
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) })
+                : base.SendAsync(request, ct);
+        }
+    }
 }

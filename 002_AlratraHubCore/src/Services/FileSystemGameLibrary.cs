@@ -68,7 +68,8 @@ public sealed class FileSystemGameLibrary : IGameLibrary
 
             return new InstalledGame(manifest, versionDir);
         }
-        catch (JsonException) { return null; }
+        // A manifest that cannot be read, being locked or barred, skips its folder like a malformed one.
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return null; }
     }
 
     /// <summary>Compares versions by <see cref="System.Version"/>, treating unparsable ones as 0.0.</summary>

@@ -22,8 +22,8 @@ public sealed class GameStorageResets
     {
         lock (_lock)
         {
-            HashSet<string> pending = Read();
-            if (pending.Add(id))
+            HashSet<string>? pending = Read();
+            if (pending is not null && pending.Add(id))
                 Write(pending);
         }
     }
@@ -31,7 +31,7 @@ public sealed class GameStorageResets
     public bool IsPending(string id)
     {
         lock (_lock)
-            return Read().Contains(id);
+            return Read()?.Contains(id) == true;
     }
 
     /// <summary>
@@ -41,15 +41,15 @@ public sealed class GameStorageResets
     {
         lock (_lock)
         {
-            HashSet<string> pending = Read();
-            if (!pending.Remove(id))
+            HashSet<string>? pending = Read();
+            if (pending is null || !pending.Remove(id))
                 return false;
-            Write(pending);
-            return true;
+            // Taken only once the file no longer names it, so a failed write leaves it for the next start.
+            return Write(pending);
         }
     }
 
-    private HashSet<string> Read()
+    private HashSet<string>? Read()
     {
         string path = Path.Combine(_gamesRoot, FileName);
         try
@@ -61,12 +61,13 @@ public sealed class GameStorageResets
         }
         catch (IOException)
         {
-            // An unreadable file is treated as having nothing pending.
-            return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // An unreadable file reads as nothing pending and is left as it is, so no write erases
+            // the requests it holds.
+            return null;
         }
     }
 
-    private void Write(HashSet<string> pending)
+    private bool Write(HashSet<string> pending)
     {
         string path = Path.Combine(_gamesRoot, FileName);
         try
@@ -76,14 +77,16 @@ public sealed class GameStorageResets
             {
                 if (File.Exists(path))
                     File.Delete(path);
-                return;
+                return true;
             }
             Directory.CreateDirectory(_gamesRoot);
             // Sorted output keeps the file identical for the same set of ids.
             File.WriteAllLines(path, pending.OrderBy(p => p, StringComparer.OrdinalIgnoreCase));
+            return true;
         }
         catch (IOException)
         {
+            return false;
         }
     }
 }

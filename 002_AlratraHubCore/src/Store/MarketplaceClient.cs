@@ -415,7 +415,9 @@ public sealed class MarketplaceClient
 
     private Task<HttpResponseMessage> SendOnceAsync(HttpRequestMessage message, bool authenticated, HttpCompletionOption completion, CancellationToken ct)
     {
-        if (authenticated && _session.AccessToken is { } token)
+        // The token goes to the marketplace alone; an absolute link on another host gets none.
+        if (authenticated && _session.AccessToken is { } token
+            && Uri.Compare(message.RequestUri, Absolute("/"), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
             message.Headers.Authorization = new("Bearer", token);
 
         return _http.SendAsync(message, completion, ct);
