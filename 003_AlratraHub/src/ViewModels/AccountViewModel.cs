@@ -91,6 +91,8 @@ public partial class AccountViewModel : ObservableObject
         OnPropertyChanged(nameof(UserName));
         OnPropertyChanged(nameof(Email));
         OnPropertyChanged(nameof(Initial));
+        OnPropertyChanged(nameof(MemberSince));
+        OnPropertyChanged(nameof(ProfileFolder));
         OnPropertyChanged(nameof(ServerUrl));
         OnPropertyChanged(nameof(AccountUrl));
         OnPropertyChanged(nameof(MarketplaceStatus));

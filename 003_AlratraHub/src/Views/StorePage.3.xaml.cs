@@ -48,6 +48,10 @@ public partial class StorePage : MauiContentPage
     private static View BuildFilterChip()
     {
         var tap = new TapGestureRecognizer();
+        // The chip's own context is its FilterChip, so the command is found on the nearest
+        // ancestor whose binding context is the StoreViewModel.
+        tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(StoreViewModel.SelectFilterCommand),
+            source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(StoreViewModel), 1)));
         // Binding.SelfPath passes the chip's FilterChip itself as the command parameter, rather
         // than one of its properties.
         tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, Binding.SelfPath);
