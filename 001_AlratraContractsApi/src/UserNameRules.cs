@@ -9,7 +9,7 @@ public static partial class UserNameRules
     public const int MaxLength = 16;
 
     /// <summary>Allowed in a gamer tag: letters A–Z, digits, and nothing else (no spaces or symbols).</summary>
-    [GeneratedRegex("^[A-Za-z0-9]{3,16}$")]
+    [GeneratedRegex(@"^[A-Za-z0-9]{3,16}\z")]
     private static partial Regex TagPattern();
 
     /// <summary>
