@@ -1,4 +1,4 @@
-// The host's setup, standing in for the Windows App SDK head (003_AlratraHub/src/WinUI/Program.cs
+// The host's setup, standing in for the Windows App SDK head (Alratra.Hub/src/WinUI/Program.cs
 // and the MAUI WinUI application it starts), which cannot run here. It does the host's part and no
 // more: Essentials for this machine, one main-thread loop, the MAUI application context, the app's
 // window (created by the app) with the stand-in WinUI window as its platform view, frames, and

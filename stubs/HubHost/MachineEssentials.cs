@@ -1,5 +1,5 @@
 // Essentials for this machine, installed by the host that stands in for the Windows App SDK head
-// (003_AlratraHub/src/WinUI/Program.cs). On plain net10.0 the Maui Essentials APIs throw until an
+// (Alratra.Hub/src/WinUI/Program.cs). On plain net10.0 the Maui Essentials APIs throw until an
 // implementation is set; their SetCurrent/SetDefault members are internal, so they are called by
 // reflection here.
 using System.Globalization;

@@ -1,5 +1,5 @@
 // The host's main (UI) thread, standing in for the WinUI DispatcherQueue of the Windows head
-// (003_AlratraHub/src/WinUI/Program.cs): one thread runs queued work in order, delayed work when it
+// (Alratra.Hub/src/WinUI/Program.cs): one thread runs queued work in order, delayed work when it
 // is due, and frames at a fixed rate; its SynchronizationContext makes awaits resume on it.
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;

@@ -1,5 +1,5 @@
 // The MAUI dispatcher over the host's main loop, standing in for the WinUI dispatcher the Windows
-// head (003_AlratraHub/src/WinUI/Program.cs) runs on: Dispatch, DispatchDelayed and timers all run
+// head (Alratra.Hub/src/WinUI/Program.cs) runs on: Dispatch, DispatchDelayed and timers all run
 // on the one main-loop thread.
 using Microsoft.Maui.Dispatching;
 

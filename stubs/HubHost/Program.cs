@@ -1,4 +1,4 @@
-// The start on this machine: stands in for the Windows App SDK head (003_AlratraHub/src/WinUI/Program.cs),
+// The start on this machine: stands in for the Windows App SDK head (Alratra.Hub/src/WinUI/Program.cs),
 // which cannot run here. Starts the Hub through HubHost, then raises each key name typed on standard
 // input (a Windows.System.VirtualKey name: Down, Enter, Escape, X, GamepadA, ...) as the window's key
 // down and up. A line "quit" or Ctrl+C ends it; the end of input does not.

@@ -1,4 +1,4 @@
-// The platform side the Windows App SDK head (003_AlratraHub/src/WinUI/Program.cs) gives the MAUI
+// The platform side the Windows App SDK head (Alratra.Hub/src/WinUI/Program.cs) gives the MAUI
 // app, standing in here: the platform application (IPlatformApplication), the application and
 // window handlers whose platform views are it and the stand-in WinUI window, and the animation
 // ticker, which runs on the host's frames as WinUI's runs on CompositionTarget.Rendering.
