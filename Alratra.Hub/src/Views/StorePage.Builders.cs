@@ -4,14 +4,13 @@ using Alratra.Hub.Services;
 using Alratra.Hub.Services.Input;
 using Alratra.Hub.ViewModels;
 using ServiceProvider = Alratra.Hub.Helper.ServiceProvider;
-using MauiContentPage = Microsoft.Maui.Controls.ContentPage;
 
 namespace Alratra.Hub.Views;
 
 /// <summary>
 /// One top-level page hosting the whole Store experience.
 /// </summary>
-public partial class StorePage : MauiContentPage
+public partial class StorePage : ContentPage
 {
     // Every relative binding path in the builders below resolves against this view model,
     // which child views inherit as their binding context.
