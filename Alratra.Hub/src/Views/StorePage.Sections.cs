@@ -46,7 +46,7 @@ namespace Alratra.Hub.Views {
             var cards = new HorizontalStackLayout
             {
                 Padding = new Thickness(40, 16, 40, 4),
-                Spacing = 16
+                Spacing = CardSpacing
             };
             // The template is set before ItemsSource is bound, so cards are built from
             // StoreCardTemplate as soon as items arrive.

@@ -182,14 +182,14 @@ public partial class StorePage
                 }
                 return false;
             case LauncherKey.Store:
-                FocusTop(3);
+                FocusTop(Top_Search);
                 BeginSearch();
                 return true;
             case LauncherKey.Back:
                 if (SearchEntry.IsFocused)
                 {
                     SearchEntry.Unfocus();
-                    FocusTop(3);
+                    FocusTop(Top_Search);
                 }
                 else if (_zone != FirstContentZone() && _zone != Zone.Rows)
                 {

@@ -203,8 +203,8 @@ public partial class StorePage : ContentPage
     if (Width <= 0) return;
     // The 80 is the side padding. The extra 16 counts back one trailing gap, and each column takes
     // 276. For example, a width of 1400 gives 1336/276 = 4 columns. There are never fewer than 2.
-    double usable = Width - 80 + 16;
-    _viewModel.GridColumns = Math.Max(2, (int)(usable / (270 + 6)));
+    double usable = Width - 80 + CardSpacing;
+    _viewModel.GridColumns = Math.Max(2, (int)(usable / (CardWidth + CardSpacing)));
   }
 
   private void UpdateTopBar()
@@ -345,18 +345,18 @@ public partial class StorePage : ContentPage
   {
     var skeleton = (Style)Resources["Skeleton"];
 
-    for (int shelf = 0; shelf < 3; shelf++)
+    for (int shelf = 0; shelf < PlaceholderShelves; shelf++)
     {
-      var cards = new HorizontalStackLayout { Padding = new Thickness(40, 16, 40, 4), Spacing = 16 };
-      for (int card = 0; card < 7; card++)
+      var cards = new HorizontalStackLayout { Padding = new Thickness(40, 16, 40, 4), Spacing = CardSpacing };
+      for (int card = 0; card < PlaceholderCards; card++)
       {
         cards.Add(new VerticalStackLayout
         {
           Spacing = 10,
-          WidthRequest = 260,
+          WidthRequest = CardWidth,
           Children =
           {
-            Slab(260, 146, 14),
+            Slab(CardWidth, 146, 14),
             new VerticalStackLayout
             {
               Padding = new Thickness(2, 0),
