@@ -16,7 +16,7 @@ public sealed record TextInputRequest(
     string Title = "",
     string Text = "",
     string Placeholder = "",
-    int MaxLength = 64,
+    int MaxLength = TextInputRequest.DefaultMaxLength,
     TextInputMode Mode = TextInputMode.Text)
 {
     /// <summary>Used when a request asks for no positive maximum.</summary>
