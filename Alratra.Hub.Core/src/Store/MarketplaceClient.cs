@@ -213,7 +213,7 @@ public sealed class MarketplaceClient
             return null;
         await EnsureSuccessAsync(response, ct).ConfigureAwait(false);
         var result = await response.Content.ReadFromJsonAsync(StoreJsonContext.Default.PlaySessionBatchResponse, ct).ConfigureAwait(false);
-        return result?.Accepted ?? (IReadOnlyList<string>)Array.Empty<string>();
+        return result?.Accepted ?? Array.Empty<string>();
     }
 
     /// <summary>
