@@ -39,7 +39,7 @@ public partial class ProfileSetupViewModel : ObservableObject
     }
 
     /// <summary>The longest gamer tag the form accepts.</summary>
-    public int MaxUserNameLength => 16;
+    public int MaxUserNameLength => UserNameRules.MaxLength;
 
     /// <summary>
     /// True for "new to Alratra" - the one-time choice when no profile exists. An existing

@@ -93,7 +93,7 @@ public partial class ProfileSetupPage : ContentPage
         if (KeyboardOverlay.IsOpen || _created) return false;
         var request = field switch
         {
-            Field.UserName => new TextInputRequest("Gamer tag", _viewModel.UserName, "Gamer tag", 16, TextInputMode.Name),
+            Field.UserName => new TextInputRequest("Gamer tag", _viewModel.UserName, "Gamer tag", Alratra.Contracts.Api.UserNameRules.MaxLength, TextInputMode.Name),
             Field.Email => new TextInputRequest(_viewModel.IdentifierPlaceholder, _viewModel.Email, _viewModel.IdentifierPlaceholder, 128, TextInputMode.Text),
             Field.Password => new TextInputRequest("Password", _viewModel.Password, "Password", 128, TextInputMode.Text),
             _ => new TextInputRequest("Marketplace server", _viewModel.ServerUrl, "http://", 256, TextInputMode.Text),
