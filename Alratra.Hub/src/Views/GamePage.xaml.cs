@@ -77,7 +77,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
     bool IsPaused => _menuHold != null;
 
     /// <summary>The most participants this game can seat, clamped to a sane joinable range.</summary>
-    int MaxPlayers => Math.Max(1, Math.Min(8, _game?.Manifest.Players?.Max ?? 8));
+    int MaxPlayers => Math.Max(1, Math.Min(GameInputService.MaxPlayers, _game?.Manifest.Players?.Max ?? GameInputService.MaxPlayers));
 
     public void ApplyQueryAttributes(IDictionary<string, object> query)
     {
@@ -431,7 +431,7 @@ public partial class GamePage : ContentPage, IQueryAttributable
         // player, and never more than the game seats or the pads connected. Example: three seated,
         // MaxPlayers 2 and four pads gives 2.
         var players = Math.Clamp(
-            _input.Devices.Count(d => d.Kind == InputDeviceKind.Gamepad && d.Player is > 0 and <= 8),
+            _input.Devices.Count(d => d.Kind == InputDeviceKind.Gamepad && d.Player is > 0 and <= GameInputService.MaxPlayers),
             1,
             Math.Min(MaxPlayers, _input.GamepadCount));
 
