@@ -151,7 +151,7 @@ public partial class OnScreenKeyboard
         // Ten units and nine gaps fill the row after 44 px of padding. At the 760 max width: (760
         // - 44 - 54) / 10 = 66.2, clamped to 64.
         var unit = Math.Clamp(
-            (panelWidth - 44 - 9 * KeyGap) / 10,
+            (panelWidth - 44 - 9 * KeyGap) / OnScreenKeyboardModel.Columns,
             26,
             64);
 
