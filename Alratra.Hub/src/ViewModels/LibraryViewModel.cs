@@ -215,8 +215,8 @@ public partial class LibraryViewModel : ObservableObject
                 {
                     _devGames = devGames;
                     DevTiles.Clear();
-                    foreach (var device in devGames)
-                        DevTiles.Add(new GameTileViewModel(device.Game, device));
+                    foreach (var devGame in devGames)
+                        DevTiles.Add(new GameTileViewModel(devGame.Game, devGame));
                 }
 
                 // Back onto the game that was selected, wherever it is now; failing that, onto
