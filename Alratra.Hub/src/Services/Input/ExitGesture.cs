@@ -59,7 +59,6 @@ public sealed class ExitGesture : IDisposable
             return;
         }
 
-        change = e.Change;
         if (change.Button is GamepadButton.Start or GamepadButton.Select)
         {
             // Either order is the same held button. State already reflects
