@@ -120,7 +120,7 @@ public sealed class PlayerJoinSession : IDisposable
         if (outcome == PlayerSetupOutcome.Assigned)
         {
             // Seats are assigned only on confirm, before the hold is released.
-            _input.AssignPlayers(Setup.Slots.Select(id => id).ToList());
+            _input.AssignPlayers(Setup.Slots.ToList());
         }
 
         // Handlers are removed before the hold is released, so no input reaches the session
