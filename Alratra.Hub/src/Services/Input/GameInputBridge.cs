@@ -251,10 +251,10 @@ public sealed class GameInputBridge : IDisposable
     {
         // True when the change should be posted; a press while input is held is withheld but its
         // release still goes through.
-        var held = _connected
-                   && (!_input.IsGameInputHeld || !e.Change.IsPressed)
-                   && e.Change.Button is not (GamepadButton.Start or GamepadButton.Home);
-        if (held) _post(InputProtocol.Button(e.Device, e.Change));
+        var shouldPost = _connected
+                         && (!_input.IsGameInputHeld || !e.Change.IsPressed)
+                         && e.Change.Button is not (GamepadButton.Start or GamepadButton.Home);
+        if (shouldPost) _post(InputProtocol.Button(e.Device, e.Change));
     }
 
     private void OnAxesChanged(object? sender, GamepadAxesEventArgs e)
