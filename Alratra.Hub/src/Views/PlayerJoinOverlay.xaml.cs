@@ -98,7 +98,7 @@ public partial class PlayerJoinOverlay : ContentView
         var joined = setup.Slots.Count(s => s is not null);
         // Counts the whole gamepad total, joined or not, against the slots. With 3 slots and 1
         // gamepad it asks for 2 more; zero or less means enough are connected.
-        var requested = setup.Count - _input.GamepadCount;
+        var missing = setup.Count - _input.GamepadCount;
 
         // Every change rebuilds all cards, so the waiting list is cleared with them to avoid
         // pulsing detached views.
@@ -120,7 +120,7 @@ public partial class PlayerJoinOverlay : ContentView
             ? "Press A on the controller you want to play with"
             : "Each player presses A on their own controller, in player order";
         StatusLabel.Text = setup.IsComplete ? "Starting…"
-            : requested > 0 ? $"Connect {requested} more controller{(requested == 1 ? "" : "s")}"
+            : missing > 0 ? $"Connect {missing} more controller{(missing == 1 ? "" : "s")}"
             : $"{joined} of {setup.Count} joined";
 
         HintLabel.Text = joined == 0
